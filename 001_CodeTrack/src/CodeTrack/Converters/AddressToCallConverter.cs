@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace CodeTrack.Converters {
+    public class AddressToCallConverter : BaseConverter<AddressToCallConverter> {
+    }
+}

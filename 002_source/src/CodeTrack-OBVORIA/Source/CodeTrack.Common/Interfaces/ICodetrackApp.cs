@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace CodeTrack.Common
+{
+	public interface ICodetrackApp
+	{
+		List<string> LastKnownTraceFiles { get; set; }
+		IUsageTracker UsageTracker { get; }
+	}
+}

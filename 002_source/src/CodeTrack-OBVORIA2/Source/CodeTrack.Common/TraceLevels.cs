@@ -1,0 +1,8 @@
+namespace CodeTrack.Common
+{
+	public enum TracingLevelTypes {
+		Sampling = 0,
+		Tracing=1,
+		DeepTrace = 2
+	}
+}

@@ -1,0 +1,10 @@
+using CodeTrack.Common;
+
+namespace rawdata {
+	public enum TracingLevels : byte 
+	{
+		Sampling = (byte)TracingLevelTypes.Sampling, 
+		Tracing = (byte)TracingLevelTypes.Tracing,
+		DeepTrace = (byte)TracingLevelTypes.DeepTrace
+	}
+}

@@ -1,0 +1,7 @@
+namespace CodeTrack
+{
+	internal static class Constants
+	{
+		public const string AssemblyName = "CodeTrack";
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace CodeTrack.Common
+{
+	public interface IProgress
+	{
+		double Progress { get; set; }
+	}
+}

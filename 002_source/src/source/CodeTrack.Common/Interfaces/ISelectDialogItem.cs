@@ -1,0 +1,7 @@
+namespace CodeTrack.Common
+{
+	public interface ISelectDialogItem
+	{
+		string Title { get; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace CodeTrack.Common
+{
+	public interface IShowDialog
+	{
+
+        void ShowDialog(Common.IInteraction interaction);
+	}
+}

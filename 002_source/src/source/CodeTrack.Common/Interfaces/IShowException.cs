@@ -1,0 +1,10 @@
+using System;
+
+namespace CodeTrack.Common
+{
+	public interface IShowException
+	{
+
+		void ShowException(Exception ex);
+	}
+}

@@ -1,0 +1,7 @@
+namespace CodeTrack.Common
+{
+	public interface IStatus
+	{
+		string Status { get; set; }
+	}
+}

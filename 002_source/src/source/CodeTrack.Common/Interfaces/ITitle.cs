@@ -1,0 +1,7 @@
+namespace CodeTrack.Common
+{
+	public interface ITitle
+	{
+		string Title { get; set; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace CodeTrack.Common
+{
+	public interface IToolTip
+	{
+		string Title { get; }
+		string SubTitle { get; }
+		string Content { get; }
+	}
+}

@@ -1,0 +1,15 @@
+namespace CodeTrack.Common.TraceFiltering
+{
+	public  enum LeftHandItems : byte
+	{
+		TypeName = 0,
+		AssemblyName = 1,
+		Filename = 2,
+		MethodName = 3,
+		FullName = 4,
+		FullNameAndArgs = 5,
+		ProcessName = 6,
+		ProcessPath = 7,
+		ThreadName = 8,
+	}
+}

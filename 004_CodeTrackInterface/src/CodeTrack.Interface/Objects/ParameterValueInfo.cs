@@ -1,0 +1,11 @@
+using System;
+
+namespace CodeTrack.Interface.Objects
+{
+    public class ParameterValueInfo
+    {
+        public string Name { get; set; }
+        public PointerValue Value { get; set; }
+        public string Type { get; set; }
+    }
+}

@@ -86,7 +86,7 @@ namespace CodeTrack.Data
 					TraceType = item.SessionInfo.TraceType,
 					Size = new System.IO.FileInfo(file).Length,
 					TraceNative = item.SessionInfo.TraceNative,
-					RuleSets = item.SessionInfo.TracingLevel != processedData.TracingLevels.Methods ? new string[0] : item.SessionInfo.RuleSets.Select(n => n.Title + (string.IsNullOrEmpty(n.Description) ? "" : " (" + n.Description + ")")).ToArray(),
+					RuleSets = item.SessionInfo.TracingLevel != processedData.TracingLevels.Tracing ? new string[0] : item.SessionInfo.RuleSets.Select(n => n.Title + (string.IsNullOrEmpty(n.Description) ? "" : " (" + n.Description + ")")).ToArray(),
 					RegularTracingEnabled = item.SessionInfo.RegularTracingEnabled
 				});
 			}
@@ -160,7 +160,7 @@ namespace CodeTrack.Data
 							Filename = ctbFile,
 							Detail = raw.SessionInfo.Detail,
 							TraceType = raw.SessionInfo.TraceType,
-							RuleSets = raw.SessionInfo.TracingLevel != rawdata.TracingLevels.Methods ? new string[0] : raw.SessionInfo.RuleSets.Select(n => n.Title + (string.IsNullOrEmpty(n.Description) ? "" : " (" + n.Description + ")")).ToArray(),
+							RuleSets = raw.SessionInfo.TracingLevel != rawdata.TracingLevels.Tracing ? new string[0] : raw.SessionInfo.RuleSets.Select(n => n.Title + (string.IsNullOrEmpty(n.Description) ? "" : " (" + n.Description + ")")).ToArray(),
 
 							Size = new System.IO.FileInfo(ctbFile).Length
 						});

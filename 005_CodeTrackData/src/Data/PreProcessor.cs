@@ -370,8 +370,8 @@ namespace CodeTrack.Data
 						{
 							state.Timestamp = threadState.Timestamp - infos.TimestampCorrection;
 							state.Duration = threadState.Duration;
-							state.Reason = threadState.Reason;
-							if (!gcEventsInSuspensionEvents && state.Reason == processedData.ClrSuspendReason.SUSPEND_FOR_GC)
+							state.Reason = (processedData.ClrSuspendReason)threadState.Reason;
+							if (!gcEventsInSuspensionEvents && state.Reason == processedData.ClrSuspendReason.FOR_GC)
 							{
 								gcts.Add(new processedData.GarbageCollectionWrite()
 								{
@@ -453,7 +453,7 @@ namespace CodeTrack.Data
 					ParseFiles();
 					var sessionInfo = QueryItems<rawdata.TracingSessionInfo>().Select(n => n.Resolve()).First();
 
-					if (sessionInfo.TracingLevel == rawdata.TracingLevels.SamplingOnly)
+					if (sessionInfo.TracingLevel == rawdata.TracingLevels.Sampling)
 					{
 						return RunSampling(sessionInfo, cleanup);
 					}
@@ -570,7 +570,7 @@ namespace CodeTrack.Data
 									}
 
 									if (unmatchedEndEvents > 0)
-										MessageBox.Show(string.Format("{0} Unmatched endptrs", unmatchedEndEvents));
+										ShowUnmatchedEndEvents(unmatchedEndEvents);
 
 									pfs.Flush(true);
 									pfs2.Flush(true);
@@ -997,7 +997,7 @@ namespace CodeTrack.Data
                             Depth = lane,
                             Duration = stackSampleInterval,
                             Start = start,
-                            EndType = processedData.EndType.Unknown,
+                            EndType = default(processedData.EndType),
                             MethodInfoOffset = (int)offset
                         };
                         activeMethodCalls[newMethodCall.Depth] = newMethodCall;
@@ -1080,7 +1080,7 @@ namespace CodeTrack.Data
                     {
                         if (depth == firstLane) return null;
                         uint methodDuration = (uint)(n.OuterDuration * 10000);
-                        var call = new MethodCallTemp() { Depth = (ushort)(depth - 1), Duration = (uint)duration, Start = startTime, EndType = processedData.EndType.Unknown, MethodInfoOffset = (int)n.FunctionOffset, IsActive = n.IsActive, VirtualCallCount = n.Count };
+                        var call = new MethodCallTemp() { Depth = (ushort)(depth - 1), Duration = (uint)duration, Start = startTime, EndType = default(processedData.EndType), MethodInfoOffset = (int)n.FunctionOffset, IsActive = n.IsActive, VirtualCallCount = n.Count };
                         if (!n.IgnoreInVirtual)
                         {
                             List<MethodCallTemp> items;
@@ -1340,7 +1340,7 @@ namespace CodeTrack.Data
                     using (var dynData = new FixedData(size, fs))
                     {
                         var dataPtr = dynData.Ptr;
-                        UnsafeNativeMethods.MemCpy(dataPtr, ptr + 64, size);
+                        Common.Communication.UnsafeNativeMethods.MemCpy(dataPtr, ptr + 64, size);
                     }
                 }
             }
@@ -1384,7 +1384,7 @@ namespace CodeTrack.Data
                             HiResTicks = prescribedthreadinfo.SessionInfo.HiResTicks,
                             OverheadCompensation = prescribedthreadinfo.SessionInfo.OverheadCompensation,
                             ResolveGenerics = prescribedthreadinfo.SessionInfo.ResolveGenerics,
-                            TracingLevel = prescribedthreadinfo.SessionInfo.TracingLevel,
+                            TracingLevel = (processedData.TracingLevels)prescribedthreadinfo.SessionInfo.TracingLevel,
                             SessionId = prescribedthreadinfo.SessionInfo.SessionId,
                             TargetV2CLR = prescribedthreadinfo.SessionInfo.TargetV2CLR,
                             TraceChildProcesses = prescribedthreadinfo.SessionInfo.TraceChildProcesses,
@@ -1445,7 +1445,7 @@ namespace CodeTrack.Data
                 HiResTicks = rawSessionInfo.HiResTicks,
                 OverheadCompensation = rawSessionInfo.OverheadCompensation,
                 ResolveGenerics = rawSessionInfo.ResolveGenerics,
-                TracingLevel = rawSessionInfo.TracingLevel,
+                TracingLevel = (processedData.TracingLevels)rawSessionInfo.TracingLevel,
                 SessionId = rawSessionInfo.SessionId,
                 TraceChildProcesses = rawSessionInfo.TraceChildProcesses,
                 TrackObjects = rawSessionInfo.TrackObjects,
@@ -1553,7 +1553,7 @@ namespace CodeTrack.Data
 
             long total = 0;
             var cp = new processedData.SamplingCollectionWrite();
-            cp.Type = processedData.CollectionType.SyntheticCallStack;
+            cp.Type = processedData.CollectionType.THREADS;
             foreach (var procGroup in procGroups.Select(p => new { PID = p.Key, Items = p.GroupBy(n => n.ThreadId) }))
             {
                 var infos = infoCollections[procGroup.PID];
@@ -1586,7 +1586,7 @@ namespace CodeTrack.Data
             }
 
             var cp2 = new processedData.SamplingCollectionWrite();
-            cp2.Type = processedData.CollectionType.SyntheticCallStackCombined;
+            cp2.Type = processedData.CollectionType.COMBINED;
             foreach (var procGroup in procGroups.Select(p => new { PID = p.Key, Items = p.GroupBy(n => n.ThreadId) }))
             {
                 var infos = infoCollections[procGroup.PID];
@@ -1627,7 +1627,7 @@ namespace CodeTrack.Data
         private unsafe void HandleSyntheticStackSamples(FileStream fs, Dictionary<Process_Thread, StackNode> trees, Dictionary<uint, StackNode> combinedtrees, Dictionary<uint, InfoCollection> infoCollections)
         {
             var cp = new processedData.SamplingCollectionWrite();
-            cp.Type = processedData.CollectionType.SyntheticCallStack;
+            cp.Type = processedData.CollectionType.THREADS;
             foreach (var kvp in trees)
             {
                 var rootNode = new processedData.SamplingRootNodeWrite();
@@ -1647,7 +1647,7 @@ namespace CodeTrack.Data
             }
 
             var cp2 = new processedData.SamplingCollectionWrite();
-            cp2.Type = processedData.CollectionType.SyntheticCallStackCombined;
+            cp2.Type = processedData.CollectionType.COMBINED;
             foreach (var kvp in combinedtrees)
             {
                 var rootNode = new processedData.SamplingRootNodeWrite();
@@ -1700,7 +1700,7 @@ namespace CodeTrack.Data
 
 
             var cp = new processedData.SamplingCollectionWrite();
-            cp.Type = processedData.CollectionType.SyntheticCallStack;
+            cp.Type = processedData.CollectionType.THREADS;
             foreach (var kvp in trees)
             {
                 var rootNode = new processedData.SamplingRootNodeWrite();
@@ -1747,7 +1747,7 @@ namespace CodeTrack.Data
             }
 
             var cp2 = new processedData.SamplingCollectionWrite();
-            cp2.Type = processedData.CollectionType.SyntheticCallStackCombined;
+            cp2.Type = processedData.CollectionType.COMBINED;
             foreach (var kvp in combinedtrees)
             {
                 var rootNode = new processedData.SamplingRootNodeWrite();
@@ -1950,7 +1950,7 @@ namespace CodeTrack.Data
                 }
             }
 
-            fmc.EndType = stopEvent == 0 ? processedData.EndType.Unknown : (processedData.EndType)(*sf2).Type;
+            fmc.EndType = stopEvent == 0 ? default(processedData.EndType) : (processedData.EndType)(*sf2).Type;
 
             fmc.MethodInfoOffset = (int)TryFindOffset((*sf1).FunctionId, infos.MethodInfos);
             return fmc;
@@ -1959,7 +1959,7 @@ namespace CodeTrack.Data
         private unsafe void StorePointerInfo(InfoCollection infos, FileStream fsPointerInfo, rawdata.PointerInfo pv, List<long> pointerOffsets)
         {
             var pointerInfo = new processedData.PointerInfoWrite();
-            pointerInfo.ElementType = pv.ElementType;
+            pointerInfo.ElementType = (processedData.CorElementType)pv.ElementType;
             if (pv.HasArrayDimensionSizes)
             {
                 pointerInfo.ArrayDimensionSizes = pv.ArrayDimensionSizes.ToList();
@@ -1970,7 +1970,7 @@ namespace CodeTrack.Data
             }
             if (pv.HasArrayElementType)
             {
-                pointerInfo.ArrayElementType = pv.ArrayElementType;
+                pointerInfo.ArrayElementType = (processedData.CorElementType)pv.ArrayElementType;
             }
             if (pv.HasBuffer)
             {
@@ -1978,16 +1978,16 @@ namespace CodeTrack.Data
             }
 
             if (infos.ObjectInfos.Any()
-                && (pv.ElementType == rawdata.CorElementType.GenericInst
-                || pv.ElementType == rawdata.CorElementType.Class
-                || (pv.ElementType == rawdata.CorElementType.Object && !pv.IsBoxedValueType)))
+                && (pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_GENERICINST
+                || pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_CLASS
+                || (pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_OBJECT && !pv.IsBoxedValueType)))
             {
                 pointerInfo.ObjectOffset = pv.Uniqueid == 0 ? 0 : TryFindOffset(pv.Uniqueid, infos.ObjectInfos);
             }
             else
-            if (pv.ElementType == rawdata.CorElementType.ValueType
-                || pv.ElementType == rawdata.CorElementType.Class
-                || (pv.ElementType == rawdata.CorElementType.Object && pv.IsBoxedValueType)
+            if (pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_VALUETYPE
+                || pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_CLASS
+                || (pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_OBJECT && pv.IsBoxedValueType)
             )
             {
                 if (pv.Uniqueid != 0)
@@ -2004,7 +2004,7 @@ namespace CodeTrack.Data
                 foreach (var deepTraceInfo in pv.DeepTraceFields)
                 {
                     var dtif = new processedData.PointerInfoWrite();
-                    dtif.ElementType = deepTraceInfo.ElementType;
+                    dtif.ElementType = (processedData.CorElementType)deepTraceInfo.ElementType;
                     if (deepTraceInfo.HasArrayDimensionSizes)
                     {
                         dtif.ArrayDimensionSizes = deepTraceInfo.ArrayDimensionSizes.ToList();
@@ -2015,7 +2015,7 @@ namespace CodeTrack.Data
                     }
                     if (deepTraceInfo.HasArrayElementType)
                     {
-                        dtif.ArrayElementType = deepTraceInfo.ArrayElementType;
+                        dtif.ArrayElementType = (processedData.CorElementType)deepTraceInfo.ArrayElementType;
                     }
                     if (deepTraceInfo.HasBuffer)
                     {
@@ -2023,17 +2023,17 @@ namespace CodeTrack.Data
                     }
 
                     if (infos.ObjectInfos.Any()
-                        && (deepTraceInfo.ElementType == rawdata.CorElementType.GenericInst
-                        || deepTraceInfo.ElementType == rawdata.CorElementType.Class
-                        || (deepTraceInfo.ElementType == rawdata.CorElementType.Object && !deepTraceInfo.IsBoxedValueType)))
+                        && (deepTraceInfo.ElementType == rawdata.CorElementType.ELEMENT_TYPE_GENERICINST
+                        || deepTraceInfo.ElementType == rawdata.CorElementType.ELEMENT_TYPE_CLASS
+                        || (deepTraceInfo.ElementType == rawdata.CorElementType.ELEMENT_TYPE_OBJECT && !deepTraceInfo.IsBoxedValueType)))
                     {
                         if (infos.ObjectInfos.Any())
                             dtif.ObjectOffset = deepTraceInfo.Uniqueid == 0 ? 0 : TryFindOffset(deepTraceInfo.Uniqueid, infos.ObjectInfos);
                     }
                     else
-                    if (pv.ElementType == rawdata.CorElementType.ValueType
-                        || pv.ElementType == rawdata.CorElementType.Class
-                        || (pv.ElementType == rawdata.CorElementType.Object && pv.IsBoxedValueType)
+                    if (pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_VALUETYPE
+                        || pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_CLASS
+                        || (pv.ElementType == rawdata.CorElementType.ELEMENT_TYPE_OBJECT && pv.IsBoxedValueType)
                     )
                     {
                         if (deepTraceInfo.Uniqueid != 0)
@@ -2300,7 +2300,7 @@ namespace CodeTrack.Data
 						}
 						cwt.Fields = classInfo.HasFields ? classInfo.Fields.Select(n => new processedData.FieldInfoWrite()
 						{
-							ElementType = n.ElementType,
+							ElementType = (processedData.CorElementType)n.ElementType,
 							IsArray = n.IsArray,
 							Name = n.Name,
 							IsDeepTraced = n.IsDeepTraced
@@ -2311,7 +2311,7 @@ namespace CodeTrack.Data
                         cwt.Name = classInfo.Name;
                         cwt.FullName = classInfo.FullName;
                         cwt.ArrayDimensions = classInfo.ArrayDimensions;
-						cwt.ArrayElement = classInfo.ArrayElement;
+						cwt.ArrayElement = (processedData.CorElementType)classInfo.ArrayElement;
 						if (classInfo.ArrayClassId.Id != 0)
 							infos.ArrayClassOffsets.Add(fs.Position, classInfo.ArrayClassId);
 						if (classInfo.HasGenericArguments)
@@ -2382,7 +2382,7 @@ namespace CodeTrack.Data
 							Position = (byte)n.Position,
 							ClassOffset = ResolveClassOffset(n.ClassId, infos),
 							Name = n.Name,
-							ElementType = n.ElementType,
+							ElementType = (processedData.CorElementType)n.ElementType,
 							IsByRef = n.IsByRef,
 							IsOut = n.IsOut,
 							ArrayRank = n.ArrayRank
@@ -2390,9 +2390,9 @@ namespace CodeTrack.Data
 						cwt.ReturnType = methodInfo.HasReturnType ? new processedData.ParameterInfoWrite()
 						{
 							Position = (byte)methodInfo.ReturnType.Position,
-							ClassOffset = methodInfo.ReturnType.ElementType != rawdata.CorElementType.Void ? ResolveClassOffset(methodInfo.ReturnType.ClassId, infos) : -1,
+							ClassOffset = methodInfo.ReturnType.ElementType != rawdata.CorElementType.ELEMENT_TYPE_VOID ? ResolveClassOffset(methodInfo.ReturnType.ClassId, infos) : -1,
 							Name = methodInfo.ReturnType.Name,
-							ElementType = methodInfo.ReturnType.ElementType,
+							ElementType = (processedData.CorElementType)methodInfo.ReturnType.ElementType,
 							IsByRef = methodInfo.ReturnType.IsByRef,
 							IsOut = methodInfo.ReturnType.IsOut,
 							ArrayRank = methodInfo.ReturnType.ArrayRank

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using processedData;
-using CodeTrack.Common.Communication.QuickAccess;
 
 namespace processedData
 {

@@ -207,7 +207,7 @@ namespace rawdata
                 {
                     return null;
                 }
-                return _Offsets.Regex.ReadUnicodeString();
+                return Helpers.ReadUnicodeString(_Offsets.Regex);
             }
         } // Regex
 

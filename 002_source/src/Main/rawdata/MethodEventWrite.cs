@@ -206,7 +206,7 @@ namespace rawdata
                 *(Double*)ptr = *(Double*)p;
                 ptr += 8;
                 p += 8;
-                *(Int32*)ptr = (Int32)*(UInt32*)p;
+                *(Int32*)ptr = (Int32)(*(UInt32*)p);
                 ptr += 4;
                 p += 4;
                 *ptr = *p;

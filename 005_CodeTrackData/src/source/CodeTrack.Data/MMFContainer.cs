@@ -15,6 +15,7 @@ using CodeTrack.Common.Communication;
 using rawdata;
 
 namespace CodeTrack.Data {
+    using Helpers = CodeTrack.Common.Communication.Helpers;
     public class MMFContainer : IDisposable {
         private readonly bool _openForWrite;
 

@@ -144,8 +144,8 @@ namespace processedData {
 			public int ColumnEnd;
 		}
 
-		bool IWriteObject.HasVariableFields { get { return false; } }
-		bool IWriteObject.HasOptionalFields { get { return false; } }
+		public bool HasVariableFields { get { return false; } }
+		public bool HasOptionalFields { get { return false; } }
 
 		// Fixed fields
 		private FixedFields _Info;

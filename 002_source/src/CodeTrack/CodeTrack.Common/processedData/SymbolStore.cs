@@ -96,8 +96,8 @@ namespace processedData {
 		public List<String> SourceFiles;
 		public List<ModuleSymbolsWrite> Modules;
 
-		bool IWriteObject.HasVariableFields { get { return true; } }
-		bool IWriteObject.HasOptionalFields { get { return false; } }
+		public bool HasVariableFields { get { return true; } }
+		public bool HasOptionalFields { get { return false; } }
 
 		private long _contentLength = -1;
 		private long _length = -1;

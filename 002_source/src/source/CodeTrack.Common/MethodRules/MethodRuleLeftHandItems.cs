@@ -10,5 +10,11 @@ namespace CodeTrack.Common.MethodRules
 		MethodName = (byte)LeftHandItems.MethodName,
 		FullName = (byte)LeftHandItems.FullName,
 		FullNameAndArgs = (byte)LeftHandItems.FullNameAndArgs,
+		TypeNames = TypeName,
+		AssemblyFullName = AssemblyName,
+		AssemblyPath = Filename,
+		RoutineNames = MethodName,
+		SimpleNamesWithClassNames = FullName,
+		NamesWithClassNames = FullNameAndArgs,
 	}
 }

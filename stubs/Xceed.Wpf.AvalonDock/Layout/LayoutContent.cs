@@ -1,0 +1,48 @@
+// Stand-in for Xceed.Wpf.AvalonDock: holds only what CodeTrack calls.
+using System.Windows.Markup;
+
+namespace Xceed.Wpf.AvalonDock.Layout
+{
+    /// <summary>
+    /// A leaf of the layout tree carrying the object to show.
+    /// </summary>
+    [ContentProperty(nameof(Content))]
+    public abstract class LayoutContent : LayoutElement
+    {
+        private object _Content;
+        private string _Title;
+
+        public object Content
+        {
+            get { return _Content; }
+            set
+            {
+                if (_Content == value)
+                {
+                    return;
+                }
+
+                _Content = value;
+                RaisePropertyChanged(nameof(Content));
+            }
+        }
+
+        /// <summary>
+        /// The text of the tab; when it is not set the tab shows Content.
+        /// </summary>
+        public string Title
+        {
+            get { return _Title; }
+            set
+            {
+                if (_Title == value)
+                {
+                    return;
+                }
+
+                _Title = value;
+                RaisePropertyChanged(nameof(Title));
+            }
+        }
+    }
+}

@@ -102,6 +102,19 @@ namespace CodeTrack.Tests
         }
 
         [Fact]
+        public void ACallNotLeftEndsWithTheCallerItWasOpenInOrStaysOpenToTheEnd()
+        {
+            var trace = WriteSample(_Dir, rawdata.TracingLevels.Tracing);
+            WriteFile(trace + "_" + Pid + "_13.ctb", new[] { Event(Run, 30, rawdata.MethodEventType.START, 0), Event(Step, 31, rawdata.MethodEventType.START, 1),
+                Event(Run, 33, rawdata.MethodEventType.END, 0), Event(Fail, 34, rawdata.MethodEventType.START, 0) });
+            using (var c = Open(Process(trace)))
+            {
+                var t3 = All<ThreadMethodCallInfo>(c).Single(n => n.ThreadId == 13);
+                Assert.Equal("Run@200000+30000/0:END Step@210000+20000/1:END Fail@240000+10000000/0:0", Calls(c, t3, t3.Calls.Min(n => n.Depth)));
+            }
+        }
+
+        [Fact]
         public void SamplingCopiesTheSamplesAndMakesVirtualCallsOfThem()
         {
             var ctr = Process(WriteSample(_Dir, rawdata.TracingLevels.Sampling));
@@ -121,12 +134,17 @@ namespace CodeTrack.Tests
         }
 
         [Theory]
-        [InlineData(rawdata.TracingLevels.Tracing, true, 10)]
-        [InlineData(rawdata.TracingLevels.Sampling, false, 20000)]
-        public void SessionThreadsAndProcessEventsReadBack(rawdata.TracingLevels level, bool traceGC, int detailLength)
+        [InlineData(rawdata.TracingLevels.Tracing, true, 10, false)]
+        [InlineData(rawdata.TracingLevels.Sampling, false, 20000, true)]
+        public void SessionThreadsAndProcessEventsReadBack(rawdata.TracingLevels level, bool traceGC, int detailLength, bool packSymbols)
         {
             var detail = new string('d', detailLength);
             var trace = WriteSample(_Dir, level, detail: detail, traceGC: traceGC);
+            if (packSymbols)
+            {
+                PreProcessor.PackSymbols(trace + "_" + Pid + ".ctb");
+                Assert.True(File.Exists(trace + ".smb"));
+            }
             var raw = SessionOverviewReader.ReadRaw(trace + "_" + Pid + "_" + Thread1 + ".ctb");
             var ctr = Process(trace);
             var read = SessionOverviewReader.Read(ctr);
@@ -156,11 +174,24 @@ namespace CodeTrack.Tests
                 Assert.Equal(new[] { 2.0, 1024, 8192 }, memory.Items.Select(n => new[] { n.Timestamp, n.Gen0HeapSize, n.LOHHeapSize }).Single());
                 Assert.Equal(42.5, All<ProcessStatsCollection>(c).Single().Items.Single().CpuUsage);
 
-                // the symbols of the traced methods, from the pdb of the module (this test assembly)
+                // the symbols of the traced methods, from the pdb of the module (this test assembly), or packed before into trace.smb
                 var symbols = All<SymbolStore>(c).Single();
                 Assert.Equal(3, symbols.Modules.Single(n => n.AssemblyName == "Demo").Locations.Count());
                 Assert.EndsWith(".cs", symbols.SourceFiles.First());
             }
+        }
+
+        [Fact]
+        public void ReadsASessionOverviewShorterThan128Bytes()
+        {
+            var file = Path.Combine(_Dir, "small.ctr");
+            var overview = new SessionOverviewWrite { MachineName = "m", Process = new ProcessInfoWrite { Name = "p", Pid = 3, Username = "", Workingdirectory = "" } };
+            overview.SessionInfo = new TracingSessionInfoWrite { SessionId = "s", DataDefGuid = "", Filename = "", TraceType = "", Detail = "", RuleSets = new List<MethodRuleSetInfoWrite>() };
+            WriteFile(file, new[] { new SessionOverviewCollectionWrite { Items = new List<SessionOverviewWrite> { overview } } });
+            Assert.InRange(new FileInfo(file).Length, 64, 64 + 127);
+
+            var info = SessionOverviewReader.Read(file);
+            Assert.Equal("p 3 m s", string.Join(" ", info.ProcessName, info.ProcessPid, info.Machinename, info.SessionId));
         }
 
         [Fact]

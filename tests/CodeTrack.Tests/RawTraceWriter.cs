@@ -41,7 +41,7 @@ namespace CodeTrack.Tests
             }
         }
 
-        static MethodEventWrite Event(ulong function, double timestamp, MethodEventType type, uint depth)
+        public static MethodEventWrite Event(ulong function, double timestamp, MethodEventType type, uint depth)
         {
             return new MethodEventWrite { FunctionId = function, Timestamp = timestamp, Type = type, Depth = depth };
         }

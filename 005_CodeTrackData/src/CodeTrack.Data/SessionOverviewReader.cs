@@ -44,7 +44,6 @@ namespace CodeTrack.Data
 						return Read(file, HeaderSize + offset + size);
 
 					ptr = pbytes;
-					ptr++;
 					processedData.SessionOverviewCollection ic = default(processedData.SessionOverviewCollection);
 					ic.InitFull(ptr);
 

@@ -2067,7 +2067,7 @@ namespace CodeTrack.Data
         {
             var dir = Path.GetDirectoryName(_filename);
             var parts = Path.GetFileNameWithoutExtension(_filename).Split('_');
-            var coreName = String.Join("_", parts.Take(Math.Max(1, parts.Length - 1)));
+            var coreName = parts[0];
             _SessionOverViewFile = Path.Combine(dir, coreName + ".pso");
             _SymbolStoreFile = Path.Combine(dir, coreName + ".smb");
             var procThreadFiles = Directory.GetFiles(dir, coreName + "_*.ctb*")

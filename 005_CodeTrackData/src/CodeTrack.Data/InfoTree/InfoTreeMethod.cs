@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using CodeTrack.Common;
-using static processedData;
+using processedData;
 
 namespace CodeTrack.Data.InfoTree
 {

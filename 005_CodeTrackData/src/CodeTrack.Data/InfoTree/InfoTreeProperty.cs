@@ -1,4 +1,4 @@
-using static processedData;
+using processedData;
 
 namespace CodeTrack.Data.InfoTree
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using CodeTrack.Interface;
-using MethodInfo = CodeTrack.Data.processedData.MethodInfo;
+using MethodInfo = processedData.MethodInfo;
 
 namespace CodeTrack.Data
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using CodeTrack.Data.processedData;
+using processedData;
 
 namespace CodeTrack.Data
 {
@@ -139,7 +139,7 @@ namespace CodeTrack.Data
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public void Add(StackNode node, int i = 0)
+        public void Add(processedData.StackNode node, int i = 0)
         {
             if (node.FunctionOffset == ulong.MaxValue)
             {

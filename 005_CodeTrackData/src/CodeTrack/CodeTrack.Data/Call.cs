@@ -9,7 +9,7 @@ namespace CodeTrack.Data
     using System.Windows.Media;
     using CodeTrack.Common;
     using CodeTrack.Common.Communication;
-    using CodeTrack.Data.processedData;
+    using processedData;
     using MethodInfo = processedData.MethodInfo;
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -1,5 +1,5 @@
 using System.Linq;
-using static processedData;
+using processedData;
 
 namespace CodeTrack.Data.InfoTree
 {

@@ -4,7 +4,7 @@ namespace CodeTrack.Data
     using System.Collections.Generic;
     using System.Linq;
     using System.Runtime.CompilerServices;
-    using Data.processedData;
+    using processedData;
 
     public class ThreadState : CodeTrack.Base.NotifyingEntity
     {
@@ -181,7 +181,7 @@ namespace CodeTrack.Data
         public CallColors Color;
     }
 
-    public class OwnTimeVisitor : InfoTree.SamplingTreeItemVisitor
+    public class OwnTimeVisitor : SamplingTreeItemVisitor
     {
         private Boolean _handleInner = false;
         private Boolean _handleCycles = false;
@@ -193,9 +193,9 @@ namespace CodeTrack.Data
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public override void Visit(InfoTree.SamplingTreeItem item, int depth = -1)
+        public override void Visit(SamplingTreeItem item, int depth = -1)
         {
-            var method = item as InfoTree.SamplingTreeMethod;
+            var method = item as SamplingTreeMethod;
             var infoTreeMethod = item.InfoTreeItem as InfoTree.InfoTreeMethod;
 
             if (infoTreeMethod == null) return;
@@ -203,21 +203,21 @@ namespace CodeTrack.Data
 
             infoTreeMethod._Count += method.Count;
 
-            var subOuterDuration = item.SubItems.OfType<InfoTree.SamplingTreeMethod>().Sum(n => n.OuterDuration);
+            var subOuterDuration = item.SubItems.OfType<SamplingTreeMethod>().Sum(n => n.OuterDuration);
 
             infoTreeMethod._OuterDuration += method.OuterDuration;
             infoTreeMethod._OwnOuterDuration += method.OuterDuration - subOuterDuration;
 
             if (_handleInner)
             {
-                var subInnerDuration = item.SubItems.OfType<InfoTree.SamplingTreeMethod>().Sum(n => n.InnerDuration);
+                var subInnerDuration = item.SubItems.OfType<SamplingTreeMethod>().Sum(n => n.InnerDuration);
                 infoTreeMethod._InnerDuration += method.InnerDuration;
                 infoTreeMethod._OwnInnerDuration += method.InnerDuration - subInnerDuration;
             }
 
             if (_handleCycles)
             {
-                var subCyclesDuration = item.SubItems.OfType<InfoTree.SamplingTreeMethod>().Sum(n => n.RelativeThreadCycleDuration);
+                var subCyclesDuration = item.SubItems.OfType<SamplingTreeMethod>().Sum(n => n.RelativeThreadCycleDuration);
 
                 infoTreeMethod._Cycles += method.RelativeThreadCycleDuration;
                 infoTreeMethod._OwnCycles += method.RelativeThreadCycleDuration - subCyclesDuration;
@@ -225,41 +225,41 @@ namespace CodeTrack.Data
         }
     }
 
-    public class GenericVisitor : InfoTree.SamplingTreeItemVisitor
+    public class GenericVisitor : SamplingTreeItemVisitor
     {
-        private Action<InfoTree.SamplingTreeItem, int> _Action;
+        private Action<SamplingTreeItem, int> _Action;
 
-        public GenericVisitor(Action<InfoTree.SamplingTreeItem, int> action)
+        public GenericVisitor(Action<SamplingTreeItem, int> action)
         {
             _Action = action;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public override void Visit(InfoTree.SamplingTreeItem item, int depth = -1)
+        public override void Visit(SamplingTreeItem item, int depth = -1)
         {
             if (_Action != null)
                 _Action(item, depth);
         }
     }
 
-    public class GenericConditionalVisitor : InfoTree.SamplingTreeItemConditionalVisitor
+    public class GenericConditionalVisitor : SamplingTreeItemConditionalVisitor
     {
-        private Func<InfoTree.SamplingTreeItem, bool> _Action;
-        private Func<IEnumerable<InfoTree.SamplingTreeItem>, IEnumerable<InfoTree.SamplingTreeItem>> _OrderFunc;
+        private Func<SamplingTreeItem, bool> _Action;
+        private Func<IEnumerable<SamplingTreeItem>, IEnumerable<SamplingTreeItem>> _OrderFunc;
 
-        public GenericConditionalVisitor(Func<InfoTree.SamplingTreeItem, bool> action, Func<IEnumerable<InfoTree.SamplingTreeItem>,  IEnumerable<InfoTree.SamplingTreeItem>> orderFunc = null)
+        public GenericConditionalVisitor(Func<SamplingTreeItem, bool> action, Func<IEnumerable<SamplingTreeItem>,  IEnumerable<SamplingTreeItem>> orderFunc = null)
         {
             _Action = action;
             _OrderFunc = orderFunc;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public override Boolean Visit(InfoTree.SamplingTreeItem item)
+        public override Boolean Visit(SamplingTreeItem item)
         {
             return _Action != null && _Action(item);
         }
 
-        public override IEnumerable<InfoTree.SamplingTreeItem> Order(IEnumerable<InfoTree.SamplingTreeItem> subItems)
+        public override IEnumerable<SamplingTreeItem> Order(IEnumerable<SamplingTreeItem> subItems)
         {
             if (_OrderFunc == null)
                 return base.Order(subItems);

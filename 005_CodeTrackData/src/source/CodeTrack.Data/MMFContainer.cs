@@ -213,7 +213,7 @@ namespace CodeTrack.Data {
 
             long current = (long)_Ptr;
             current += 64;
-            long end = current + _MMFFileLength;
+            long end = (long)_Ptr + _MMFFileLength;
 
             while (current < end) {
                 byte idx = *(byte*)current;

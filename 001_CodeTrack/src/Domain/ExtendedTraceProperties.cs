@@ -23,7 +23,7 @@ namespace CodeTrack.Domain
             public void PeekAssemblyInternal(string executable)
             {
                 //we're doing it via assembly reflection load. When it fails we cannot get bitness
-                Assembly assembly = Assembly.ReflectionOnlyLoadFrom(executable);
+                System.Reflection.Assembly assembly = System.Reflection.Assembly.ReflectionOnlyLoadFrom(executable);
                 PortableExecutableKinds peKind;
                 ImageFileMachine machine;
                 assembly.ManifestModule.GetPEKind(out peKind, out machine);

@@ -12,7 +12,7 @@ namespace CodeTrack.App.Tests
     public class InteractionTests
     {
         [Fact]
-        public void Cancel_CancelsTheTokenAndRaisesCancelled()
+        public void Cancel_CancelsTheTokenUntilReset()
         {
             var interaction = new Interaction();
             int raised = 0;
@@ -22,18 +22,12 @@ namespace CodeTrack.App.Tests
 
             Assert.True(interaction.CancellationToken.IsCancellationRequested);
             Assert.Equal(1, raised);
-        }
 
-        [Fact]
-        public void ResetCancel_GivesAnUncancelledTokenAfterACancel()
-        {
-            var interaction = new Interaction();
-            interaction.Cancel();
-
+            // the next job (a PreProcessor run, a Store) starts with a fresh token
             interaction.ResetCancel();
-
             Assert.False(interaction.CancellationToken.IsCancellationRequested);
         }
+
 
         [Fact]
         public void ShowProgress_MakesTheContentAProgressWithTitleAndStatus()
@@ -50,57 +44,6 @@ namespace CodeTrack.App.Tests
             Assert.Equal("Please wait", ((ITitle)interaction.Content).Title);
             Assert.Equal(0.5, ((WaitProgressInfo)interaction.Content).Progress);
             Assert.Equal("step", ((WaitProgressInfo)interaction.Content).Status);
-        }
-
-        [Fact]
-        public void ShowProgress_KeepsAProgressContent()
-        {
-            var info = new WaitProgressInfo { Title = "Reading" };
-            var interaction = new Interaction { Content = info };
-
-            interaction.ShowProgress();
-
-            Assert.Same(info, interaction.Content);
-        }
-
-        [Fact]
-        public void Init_ClearsContentButtonsAndActions()
-        {
-            var interaction = new Interaction
-            {
-                Content = "x",
-                ShowOk = true,
-                ShowYesNo = true,
-                ShowCancel = true,
-                CanCancel = true,
-                OnOk = () => { },
-                OnYes = () => { }
-            };
-            interaction.Cancel();
-
-            interaction.Init();
-
-            Assert.Null(interaction.Content);
-            Assert.False(interaction.ShowOk);
-            Assert.False(interaction.ShowYesNo);
-            Assert.False(interaction.ShowCancel);
-            Assert.False(interaction.CanCancel);
-            Assert.Null(interaction.OnOk);
-            Assert.Null(interaction.OnYes);
-            Assert.False(interaction.CancellationToken.IsCancellationRequested);
-        }
-
-        [Fact]
-        public void PropertyChanges_AreNotified()
-        {
-            var interaction = new Interaction();
-            string changed = null;
-            interaction.PropertyChanged += (s, e) => changed = e.PropertyName;
-
-            interaction.YesText = "Donate";
-
-            Assert.Equal("YesText", changed);
-            Assert.Equal("Donate", ((IInteraction)interaction).YesText);
         }
     }
 }

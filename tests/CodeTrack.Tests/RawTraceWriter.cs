@@ -54,6 +54,7 @@ namespace CodeTrack.Tests
             method.ClassId.Id = WorkerClass;
             method.ReturnType = new ParameterInfoWrite { ElementType = CorElementType.ELEMENT_TYPE_VOID, Name = "" };
             method.Parameters = parameters.ToList();
+            if (function == Fail) method.MethodRuleSets = new List<ulong> { 1 }; // Fail is in the session's rule set
             return method;
         }
 

@@ -19,7 +19,7 @@ namespace CodeTrack.Data.InfoTree
         public double _OwnCycles;
         public double _OwnOuterDuration;
         public double _OwnInnerDuration;
-        public bool[] ColorPresence = new bool[Call.CallColorsLength];
+        public bool[] ColorPresence = new bool[Call.ColorIdMask + 1];
         public InfoTreeItem _SourceItem = null;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -158,7 +158,7 @@ namespace CodeTrack.Data.InfoTree
         {
             if (SubItems == null) return ColorPresence;
             var colorsPerChild = SubItems.Select(n => n.RefreshColors()).ToArray();
-            for (int i = 0; i < Call.CallColorsLength; i++)
+            for (int i = 0; i < ColorPresence.Length; i++)
             {
                 ColorPresence[i] = false;
                 for (int j = 0; j < colorsPerChild.Length; j++)

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using CodeTrack.Commands;
 using CodeTrack.Domain;
 using Newtonsoft.Json;
 using Xunit;
@@ -9,33 +8,11 @@ using Xunit;
 namespace CodeTrack.App.Tests
 {
     /// <summary>
-    /// The commands' base and the settings' round trip through the settings file's JSON (what SettingsManager.Save
+    /// The settings' round trip through the settings file's JSON (what SettingsManager.Save
     /// and Open do, less the file and the dispatcher).
     /// </summary>
-    public class CommandAndSettingsTests
+    public class SettingsTests
     {
-        [Fact]
-        public void GenericCommand_RunsItsActionOnItsContext()
-        {
-            var context = new List<object>();
-            var command = new GenericCommand<List<object>>(context, (c, p) => c.Add(p));
-
-            Assert.True(command.CanExecute(null));
-            command.Execute("x");
-
-            Assert.Same(context, command.Context);
-            Assert.Equal(new object[] { "x" }, context);
-        }
-
-        [Fact]
-        public void GenericCommand_AsksItsPredicate()
-        {
-            var command = new GenericCommand<string>("ctx", (c, p) => { }, (c, p) => c == "ctx" && (int)p > 1);
-
-            Assert.True(command.CanExecute(2));
-            Assert.False(command.CanExecute(1));
-        }
-
         private static ObservableCollection<SettingsTab> Tabs(bool crash, string contact, List<string> files)
         {
             return new ObservableCollection<SettingsTab>

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 namespace CodeTrack.UC.Analyze
 {
     using CodeTrack.Data;
-    using CodeTrack.Data.Tree;
 
     public class StoreContentTemplateSelector : DataTemplateSelector
     {

@@ -29,7 +29,7 @@ namespace CodeTrack
     /// what the views share: the deep-trace rule library, the recent trace files and assemblies, the version and
     /// donation state, and the dialogs shown on the main window.
     /// </summary>
-    public partial class App : Application, ICodetrackApp, IShowException, INotifyPropertyChanged
+    public partial class App : Application, ICodetrackApp, IShowException, INotifyPropertyChanged, IPluginProvider
     {
         private const string LibrarySettingTitle = "Default Library";
 
@@ -51,6 +51,7 @@ namespace CodeTrack
             Commands.Add("Elevate", new GenericCommand<App>(this, (app, p) => app.Elevate(), (app, p) => !Elevation.IsRunningElevated));
             DefaultTypeFace = new Typeface(SystemFonts.MessageFontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             ViewPlugins = new List<IViewPlugin>();
+            ValuePlugins = new List<IValuePlugin>();
             MethodRuleSetsFromPlugins = new List<MethodRuleSet>();
             LastOpenedAssemblies = new ObservableCollection<AssemblyPack>();
             DispatcherUnhandledException += OnDispatcherUnhandledException;
@@ -81,6 +82,21 @@ namespace CodeTrack
         public List<IViewPlugin> ViewPlugins { get; private set; }
 
         /// <summary>
+        /// The value plug-ins of the same providers (Store.GetValuePresentation finds them through IPluginProvider).
+        /// </summary>
+        public List<IValuePlugin> ValuePlugins { get; private set; }
+
+        IEnumerable<IViewPlugin> IPluginProvider.ViewPlugins
+        {
+            get { return ViewPlugins; }
+        }
+
+        IEnumerable<IValuePlugin> IPluginProvider.ValuePlugins
+        {
+            get { return ValuePlugins; }
+        }
+
+        /// <summary>
         /// The deep-trace rule sets that plug-in assemblies carry (embedded .ctd resources).
         /// </summary>
         public List<MethodRuleSet> MethodRuleSetsFromPlugins { get; private set; }
@@ -107,7 +123,10 @@ namespace CodeTrack
                         continue;
 
                     foreach (var provider in providers)
+                    {
                         ViewPlugins.AddRange(provider.ViewPlugins ?? Enumerable.Empty<IViewPlugin>());
+                        ValuePlugins.AddRange(provider.ValuePlugins ?? Enumerable.Empty<IValuePlugin>());
+                    }
 
                     foreach (string resource in assembly.GetManifestResourceNames().Where(n => n.EndsWith(".ctd", StringComparison.OrdinalIgnoreCase)))
                     {

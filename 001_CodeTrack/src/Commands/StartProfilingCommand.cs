@@ -99,7 +99,7 @@ namespace CodeTrack.UC.Collect.Commands
                     {
                         Owner = (MainWindow)System.Windows.Application.Current.MainWindow
                     };
-                    floatingDialog.ShowDialog();
+                    floatingDialog.ShowDialog(null);
                     return;
                 }
             }

@@ -44,7 +44,7 @@ namespace CodeTrack.Domain
         public ExtendedTraceProperties()
         {
             TraceFilters = new List<FilterLine>() { 
-                new FilterLine(){ Exclude = true, LeftHand = LeftHandItems.FunctionName, Operator = FilterOperators.StartsWith,  Text = System.Environment.GetFolderPath(Environment.SpecialFolder.Windows) }
+                new FilterLine(){ Exclude = true, LeftHand = LeftHandItems.Filename, Operator = FilterOperators.StartsWith,  Text = System.Environment.GetFolderPath(Environment.SpecialFolder.Windows) }
             };
             MethodRuleSets = ((App)App.Current).MethodRulesLibrary.ToList();
             FrameworkVersion = FrameworkVersions.Undefined;

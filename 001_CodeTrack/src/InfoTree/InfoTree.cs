@@ -15,7 +15,6 @@ using Xceed.Wpf.DataGrid;
 using Xceed.Wpf.DataGrid.Views;
 using System.Collections;
 using Xceed.Wpf.DataGrid.Converters;
-using CodeTrack.Common.FuzzyService;
 using System.Runtime.ExceptionServices;
 using System.Reactive.Linq;
 

@@ -1,4 +1,3 @@
-using Base.Native.Structs;
 using CodeTrack.Common;
 using CodeTrack.Controls;
 using CodeTrack.Controls.Statistics;
@@ -19,7 +18,7 @@ namespace CodeTrack.Converters {
             if (item == null) { return null; }
             var store = item.Type.Namespace.Module.Store;
 
-            var calls = store.IterateCalls(store.FirstCallPtr, store.LastCallPtr, n => n.Value.MethodInfoOffset ==item._offset).Select(n => (CallPtr)n);
+            var calls = store.IterateCalls(store.FirstCallPtr, store.LastCallPtr, n => n.Value.Method.MethodInfoOffset ==item._offset).Select(n => (CallPtr)n);
             return calls.Take(200);
         }
 

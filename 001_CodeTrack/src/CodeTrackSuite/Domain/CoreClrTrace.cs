@@ -53,7 +53,7 @@ namespace CodeTrack.Domain
 			{
 				var filter = new FilterLine();
 				filter.Exclude = false;
-				filter.LeftHand = LeftHandItems.SourceNamespace;
+				filter.LeftHand = LeftHandItems.Filename;
 				filter.Operator = FilterOperators.StartsWith;
 				filter.Text = Path.GetDirectoryName(_Process);
 

@@ -19,6 +19,7 @@ using System.Windows.Threading;
 
 namespace CodeTrack.Controls.FlameGraph
 {
+    using SamplingTree = CodeTrack.Controls.SamplingTree.SamplingTree;
     public class FlameGraphPanel : Control, IScrollInfo
     {
         private class Match

@@ -1,6 +1,5 @@
 using CodeTrack.Common;
 using CodeTrack.Engine;
-using CodeTrack.Propagation;
 using CodeTrack.UC.Collect;
 using System;
 using System.IO;

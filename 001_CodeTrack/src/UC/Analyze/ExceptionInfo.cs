@@ -1,5 +1,4 @@
 using CodeTrack.Base;
-using CodeTrack.Native;
 using CodeTrack.UC.Analyze.Commands;
 using processedData;
 using System;

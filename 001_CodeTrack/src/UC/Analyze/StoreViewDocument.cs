@@ -16,7 +16,6 @@ using System.CodeDom.Compiler;
 using System.Windows;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
-using CodeTrack.Native;
 using CodeTrack.Controls.HeliView;
 using System.Windows.Controls;
 

@@ -6,7 +6,7 @@ using CodeTrack.Converters;
 namespace CodeTrack.Controls.SamplingTree {
     public class OrderSamplingTreeConverter : BaseConverter<OrderSamplingTreeConverter> {
         public override object OnConvert(object[] values, Type targetType, object parameter, CultureInfo culture) {
-            var samplingTree = values[0] as IEnumerable<Data.InfoTree.SamplingTreeMethod>;
+            var samplingTree = values[0] as IEnumerable<Data.SamplingTreeMethod>;
             var timingMode = values[1] as Data.TimingModes?;
 
             if (timingMode == null)

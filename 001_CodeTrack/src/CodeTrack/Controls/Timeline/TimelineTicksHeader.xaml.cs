@@ -1,7 +1,5 @@
 using CodeTrack.Common.Communication;
 using CodeTrack.Data;
-using Common.Utils;
-using Instrumenter.Info;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -11,5 +11,12 @@ namespace CodeTrack.Common.TraceFiltering
 		ProcessName = 6,
 		ProcessPath = 7,
 		ThreadName = 8,
+		// the names the trace filter's assembly picker (Controls/TraceFilter/PickFromAssemblyCommand) uses, by the text it puts in the line
+		ClassNamed = TypeName,
+		Namespace = AssemblyName,
+		ClassContaining = Filename,
+		MethodToReturnAnyException = MethodName,
+		MethodReturningAnyException = FullName,
+		AnyMethodToReturnAnyException = FullNameAndArgs,
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Input;
 using CodeTrack.Base;
-using CodeTrack.Common.Helpers;
 using CodeTrack.Data;
 using CodeTrack.Domain;
 using CodeTrack.Commands;
@@ -12,16 +11,12 @@ using CommandBase = CodeTrack.Commands.CommandBase;
 using IOPath = System.IO.Path;
 using CodeTrack.UC.Analyze.Commands;
 using System.Diagnostics;
-using CodeTrack.Common.Helpers.TraceProcess;
 using CodeTrack.UC.Collect.Commands;
-using CodeTrack.UC.Windows.DataModel;
 using System.IO;
-using CodeTrack.UC.Windows;
 using MahApps.Metro.Controls;
 using System.Windows.Controls;
 using System.Reactive;
 using CodeTrack.Common.Base;
-using CodeTrack.Interface.TraceFilter;
 
 namespace CodeTrack.UC.Collect
 {

@@ -1,5 +1,5 @@
 using CodeTrack.Common.Communication;
-using CodeTrack.Data.Store;
+using CodeTrack.Data;
 using LiveCharts;
 using LiveCharts.Defaults;
 using LiveCharts.Definitions.Charts;

@@ -168,7 +168,7 @@ namespace CodeTrack.Controls.Timeline
                 store.InvalidationDispatcher.StoreInvalidated += panel.store_StoreInvalidated;
 
                 TimelineWarning warning = null;
-                if (store.SessionInfo.TracingLevel == processedData.TracingLevels.Sampling)
+                if (store.TraceSessionInfo.TracingLevel == TracingLevelTypes.Sampling)
                 {
                     warning = new TimelineWarning() { Title = "VIRTUAL", Description = "The current data is from a sampling session, so the timeline is virtual.\r\n" +
                         "This means that the methods do appear between the green sample ticks at the top of the thread,\r\n" +
@@ -776,8 +776,8 @@ namespace CodeTrack.Controls.Timeline
                 return;
 
             var list = items.ToList();
-            var minStart = list.Min(c => c);
-            var maxStop = list.Max(c => c);
+            var minStart = list.Min(c => Store.GetCall(c).Start);
+            var maxStop = list.Max(c => Store.GetCall(c).Stop);
             var maxLane = list.Min(c => Store.GetCall(c).Lane);
 
             minStart = Math.Max(this.Store.Minimum, (long)(minStart - this.ViewportWidth / 6));

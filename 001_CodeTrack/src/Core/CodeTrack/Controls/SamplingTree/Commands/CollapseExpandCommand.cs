@@ -1,6 +1,6 @@
 using CodeTrack.Commands;
 using CodeTrack.Common;
-using CodeTrack.Data.InfoTree;
+using CodeTrack.Data;
 using System;
 using System.Linq;
 using System.Windows.Threading;

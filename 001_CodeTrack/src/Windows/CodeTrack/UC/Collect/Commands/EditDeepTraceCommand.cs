@@ -1,6 +1,5 @@
 using CodeTrack.Commands;
 using CodeTrack.Common.MethodRules;
-using CodeTrack.Common.Utilities;
 using CodeTrack.Controls;
 using CodeTrack.Domain;
 using CodeTrack.Feedback;

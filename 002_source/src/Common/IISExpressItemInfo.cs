@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using CodeTrack.Domain;
+using Newtonsoft.Json;
 
 namespace CodeTrack.Common
 {
@@ -28,6 +29,7 @@ namespace CodeTrack.Common
 
         [NonSerialized]
         private Process _Process;
+        [JsonIgnore]
         public Process Process { get { return _Process; } set { _Process = value; } }
 
         public string Title

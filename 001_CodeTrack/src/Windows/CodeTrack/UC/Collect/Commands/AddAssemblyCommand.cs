@@ -16,7 +16,7 @@ namespace CodeTrack.UC.Collect.Commands
 
         protected override bool OnCanExecute(object parameter)
         {
-            return Context.PanelIndex > 0 && Context.PanelIndex < 8 &&
+            return Context.PanelIndex > 0 && Context.PanelIndex < Panels.TraceControl &&
                    Context.Trace.ExtendedProperties.AssemblyCollection != null;
         }
 

@@ -46,7 +46,7 @@ namespace CodeTrack.UC.Collect.Commands
             if(!d.IsOkClicked)
                 return;
             
-            ((IISExpressTrace) Context.Trace).IISExpressItemInfo = d.SelectedSite;
+            ((IISExpressTrace) Context.Trace).IISExpressItemInfo = (IISExpressItemInfo) d.SelectedSite;
 
 
 
@@ -56,10 +56,10 @@ namespace CodeTrack.UC.Collect.Commands
             {
                 OpenFileDialog diag = new OpenFileDialog();
 
-                diag.InitialDirectory = Path.Combine(d.SelectedSite.PhysicalPath, "bin");
+                diag.InitialDirectory = Path.Combine(((IISExpressItemInfo) d.SelectedSite).PhysicalPath, "bin");
                 if (!Directory.Exists(diag.InitialDirectory))
                 {
-                    diag.InitialDirectory =d.SelectedSite.PhysicalPath;
+                    diag.InitialDirectory =((IISExpressItemInfo) d.SelectedSite).PhysicalPath;
                 }
                 diag.Filter = "Dynamic Link Library files|*.dll";
                 var result = diag.ShowDialog();

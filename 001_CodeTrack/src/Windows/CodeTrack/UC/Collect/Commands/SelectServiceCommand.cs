@@ -50,7 +50,7 @@ namespace CodeTrack.UC.Collect.Commands
                     
                     string path;
                     string arguments;
-                    Helpers.SplitPathToProcessAndArguments(trace.Path,out path,out arguments);
+                    Common.Communication.Helpers.SplitPathToProcessAndArguments(trace.Path,out path,out arguments);
                     Context.Trace.ExtendedProperties.PeekAssembly(path, out ex);
                     if (ex != null)
                     {

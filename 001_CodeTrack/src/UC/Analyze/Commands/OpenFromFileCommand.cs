@@ -21,7 +21,14 @@ namespace CodeTrack.UC.Analyze.Commands
     protected override void OnExecute(object parameter)
     {
       CodeTrack.Feedback.UsageTracker.Track();
+      PickAndOpen();
+    }
 
+    /// <summary>
+    /// Asks for the trace file and opens it in the Analyze view (also the Collect view's "Open a trace file").
+    /// </summary>
+    internal static void PickAndOpen()
+    {
       var diag = new VistaOpenFileDialog();
       var lastDir = SettingsManager.LastTraceDirectory;
       diag.InitialDirectory = lastDir == null || Directory.Exists(lastDir) ? lastDir : Environment.GetLogicalDrives().First();

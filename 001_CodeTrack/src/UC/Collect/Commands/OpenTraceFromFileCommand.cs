@@ -1,11 +1,5 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Windows;
 using CodeTrack.Commands;
-using CodeTrack.Domain;
 using CodeTrack.Feedback;
-using Ookii.Dialogs.Wpf;
 
 namespace CodeTrack.UC.Collect.Commands
 {
@@ -22,12 +16,7 @@ namespace CodeTrack.UC.Collect.Commands
         protected override void OnExecute(object parameter)
         {
             UsageTracker.Track();
-            var diag = new VistaOpenFileDialog();
-            var lastDir = SettingsManager.LastTraceDirectory;
-            diag.InitialDirectory = lastDir == null || Directory.Exists(lastDir) ? lastDir : Environment.GetLogicalDrives().First();
-            diag.Filter = "Codetrack files|*.ctr;*.ctb";
-            if (diag.ShowDialog() == true && File.Exists(diag.FileName))
-                ((MainWindow)Application.Current.MainWindow).OpenFile(diag.FileName);
+            UC.Analyze.Commands.OpenFromFileCommand.PickAndOpen();
         }
     }
 }

@@ -207,6 +207,47 @@ namespace CodeTrack.Tests
         }
 
         [Fact]
+        public void ATraceNamedWithAnUnderscoreFromTheEngineAndFromOneOfItsThreadFiles()
+        {
+            var trace = WriteSample(_Dir, rawdata.TracingLevels.Tracing, name: "my_trace");
+            foreach (var handed in new[] { trace, trace + "_" + Pid + "_" + Thread2 })
+                using (var c = Open(Process(handed)))
+                    Assert.Equal(new[] { Thread1, Thread2 }, All<ThreadLifetime>(c).Select(n => n.ThreadId).OrderBy(n => n));
+        }
+
+        [Theory]
+        [InlineData(rawdata.TracingLevels.Tracing)]
+        [InlineData(rawdata.TracingLevels.Sampling)]
+        public void CleanUpAfterOpeningAThreadFileRemovesTheTracesRawFiles(rawdata.TracingLevels level)
+        {
+            var trace = WriteSample(_Dir, level);
+            var ctr = Process(trace + "_" + Pid + "_" + Thread1, cleanup: true);
+            Assert.Equal(new[] { Path.GetFileName(ctr) }, Directory.GetFiles(_Dir).Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public void SamplingResolvesTheGenericArgumentsAndTheParentOfAClass()
+        {
+            var trace = WriteSample(_Dir, rawdata.TracingLevels.Sampling);
+            Func<ulong, string, ulong, rawdata.ClassInfoWrite> cls = (id, name, parent) =>
+            {
+                var w = new rawdata.ClassInfoWrite { ModuleId = ModuleId, Name = name, FullName = "Demo." + name };
+                w.ClassId.Id = id;
+                w.ParentClass.Id = parent;
+                return w;
+            };
+            var repository = cls(602, "Repository`1", 600);
+            repository.GenericArguments = new List<rawdata.ClassIdXWrite> { new rawdata.ClassIdXWrite { Id = 601 } };
+            WriteFile(trace + "_" + Pid + "_13.ctb", new[] { cls(600, "RepositoryBase", 0), cls(601, "OrderService", 0), repository });
+            using (var c = Open(Process(trace)))
+            {
+                var read = All<ClassInfo>(c).Single(n => n.Name == "Repository`1");
+                Assert.Equal("OrderService", c.Get<ClassInfo>(read.GenericArgumentOffsets.Single()).Name);
+                Assert.Equal("RepositoryBase", c.Get<ClassInfo>(read.ParentClassOffset).Name);
+            }
+        }
+
+        [Fact]
         public void MissingOrEmptyRawFiles()
         {
             Exception exception;

@@ -8,6 +8,7 @@ namespace CodeTrack.Data
     using System.Linq;
     using System.Runtime.CompilerServices;
     using System.Text;
+    using System.Text.RegularExpressions;
     using System.Threading;
     using System.Windows;
 
@@ -49,7 +50,8 @@ namespace CodeTrack.Data
 			{
 				_Title.Title = "Please wait while processing captured data...";
 			}
-			_filename = filename;
+			// the engine hands the trace's <dir>\<name>, the Analyze view one of its thread files' <name>_<pid>_<tid>
+			_filename = File.Exists(filename + ".ctb") ? Regex.Replace(filename, @"_\d+_\d+$", "") : filename;
 			_destination = destination;
 			_Interaction = interaction;
 		}
@@ -202,16 +204,10 @@ namespace CodeTrack.Data
 								foreach (var p in infos.ParentClassOffsets)
 								{
 									var cptr = mainContainer._Ptr + p.Key;
-									var cinfo = new processedData.ClassInfo();
-									cinfo.InitFull(cptr);
-									if (cinfo.HasGenericArgumentOffsets)
-									{
-										var offsetsEnum = (PtrArrayIterator<int>)(object)cinfo.GenericArgumentOffsets.GetEnumerator();
-										byte* genArgPtr = offsetsEnum.startPtr;
-										var resolved = ResolveClassOffset(p.Value, infos);
-										*((int*)genArgPtr) = resolved;
-										genArgPtr += 4;
-									}
+									cptr++;
+									if ((new processedData.ClassInfo()).HasVariableFields)
+										Helpers.Read7BitEncodedInt32(ref cptr);
+									processedData.ClassInfo.QuickPtr(cptr)->ParentClassOffset = ResolveClassOffset(p.Value, infos);
 								}
 								foreach (var p in infos.ArrayClassOffsets)
 								{
@@ -2066,8 +2062,7 @@ namespace CodeTrack.Data
         private void ParseFiles()
         {
             var dir = Path.GetDirectoryName(_filename);
-            var parts = Path.GetFileNameWithoutExtension(_filename).Split('_');
-            var coreName = parts[0];
+            var coreName = Path.GetFileName(_filename);
             _SessionOverViewFile = Path.Combine(dir, coreName + ".pso");
             _SymbolStoreFile = Path.Combine(dir, coreName + ".smb");
             var procThreadFiles = Directory.GetFiles(dir, coreName + "_*.ctb*")

@@ -61,6 +61,7 @@ namespace CodeTrack
         {
             LoadPlugins(AppDomain.CurrentDomain.BaseDirectory);
             SettingsManager.Init();
+            FeedbackService.ServerURL = SettingsManager.FeedbackServerURL;
             LoadLastOpenedAssemblies();
             base.OnStartup(e);
         }

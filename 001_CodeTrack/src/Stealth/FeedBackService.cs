@@ -33,6 +33,7 @@ namespace CodeTrack.FeedBack
 
 		public static bool ServiceAvailable { get; private set; }
 		public static string URL { get; private set; }
+		public static string ServerURL { get; set; }
 
 		static FeedbackService()
 		{
@@ -59,6 +60,10 @@ namespace CodeTrack.FeedBack
 					return par[0].ParameterType == typeof(PendingRequest);
 				})
 				.ToDictionary(n => n.Name, n => n);
+			foreach (string ser in SettingsManager.PendingFeedBackRequests)
+			{
+				_PendingRequests.Add(ser);
+			}
 			Task.Factory.StartNew(HandlePendingRequests, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 		}
 
@@ -226,7 +231,7 @@ namespace CodeTrack.FeedBack
 			try
 			{
 				var httpClient = new HttpClient();
-				httpClient.BaseAddress = new Uri("http://www.updates.example");
+				httpClient.BaseAddress = new Uri(ServerURL);
 
 				HttpResponseMessage resp = httpClient.GetAsync("/versions.txt").Result;
 
@@ -250,7 +255,7 @@ namespace CodeTrack.FeedBack
 			try
 			{
 				var httpClient = new HttpClient();
-				httpClient.BaseAddress = new Uri("http://www.updates.example");
+				httpClient.BaseAddress = new Uri(ServerURL);
 
 				HttpResponseMessage resp = httpClient.GetAsync("/donate.txt").Result;
 

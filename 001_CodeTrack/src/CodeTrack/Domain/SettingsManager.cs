@@ -171,6 +171,7 @@ namespace CodeTrack.Domain
 
         static Setting _DonateLastShown = new Setting(nameof(DonateLastShown), "", value: DateTime.MinValue, toSerializeValue: (a) => ((DateTime)a).Ticks, fromSerializeValue: (a) => new DateTime((Int64)a));
         static Setting _PendingFeedBackRequests = new Setting(nameof(PendingFeedBackRequests), "", value: new List<String>(), toSerializeValue: (a) => new Newtonsoft.Json.Linq.JArray((List<String>)a), fromSerializeValue: (a) => ((Newtonsoft.Json.Linq.JArray)a).Select(n => n.Value<String>()).ToList());
+        static Setting _FeedbackServerURL = new Setting(title: nameof(FeedbackServerURL), description: "", value: "http://www.updates.example");
 
 
         public static void Save(IEnumerable<SettingsTab> tabs, String filename) {
@@ -263,6 +264,7 @@ namespace CodeTrack.Domain
         public static Int32 MaxPickedAssemblies { get { return Convert.ToInt32(_MaxPickedAssemblies.Value); } set { _MaxPickedAssemblies.Value = value; Save(); } }
         public static DateTime DonateLastShown { get { return (DateTime)_DonateLastShown.BoundValue; } set { _DonateLastShown.BoundValue = value; Save(); } }
         public static List<String> PendingFeedBackRequests { get { return (List<String>)_PendingFeedBackRequests.BoundValue; } set { _PendingFeedBackRequests.BoundValue = value; Save(); } }
+        public static string FeedbackServerURL { get { return (String)(_FeedbackServerURL.Value); } }
 
     }
 }

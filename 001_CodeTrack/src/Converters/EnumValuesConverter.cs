@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace CodeTrack.Converters
 {
@@ -7,7 +8,8 @@ namespace CodeTrack.Converters
         protected override object OnConvert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             var type = (System.Type)parameter;
-            return Enum.GetValues(type);
+            // each value once: an enum may name a value twice
+            return Enum.GetValues(type).Cast<object>().Distinct().ToArray();
         }
     }
 }

@@ -5,7 +5,7 @@ using System.ServiceModel;
 
 namespace CodeTrack.Helpers
 {
-    [ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Reentrant)]
+    [ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Reentrant, UseSynchronizationContext = false)]
     public class ResolverService : IResolverService
     {
         AssemblyResolver _AssemblyResolver = new AssemblyResolver();

@@ -107,6 +107,7 @@ namespace CodeTrack.UC.Collect.Commands
             string localApplicationData = LocationHelper.GetLocalApplicationData();
             string path = Path.Combine(localApplicationData, string.Format("Trace_{0}.ctt", DateTime.Now.Ticks));
             TraceContainer traceContainer = new TraceContainer(Context.Trace);
+            traceContainer.FileName = path;
             string str = JsonConvert.SerializeObject(traceContainer);
             File.WriteAllText(path, str);
             tracingHistory.Insert(0, traceContainer);

@@ -203,8 +203,6 @@ namespace CodeTrack.Engine
             var arguments = site.StartUpCommand;
             if (site.Process != null)
             {
-                string file;
-                Common.Communication.Helpers.SplitPathToProcessAndArguments(site.StartUpCommand, out file, out arguments);
                 site.Process.Kill();
                 site.Process.WaitForExit();
             }

@@ -47,7 +47,8 @@ namespace CodeTrack.Engine
 
         /// <summary>
         /// The session's settings: the session info (with the selected rule sets), the trace filters, the method rules
-        /// of the selected rule sets and their field rules. The profiler writes its raw files as &lt;base&gt;_&lt;pid&gt;_&lt;tid&gt;.ctb,
+        /// of the selected rule sets and their field rules, and, when assemblies are chosen in the session's
+        /// AssemblyCollection (tracked whole or in part), those assemblies with the methods to trace. The profiler writes its raw files as &lt;base&gt;_&lt;pid&gt;_&lt;tid&gt;.ctb,
         /// base being the trace's filename without extension, and counts its timestamps from <paramref name="timestamp"/>.
         /// </summary>
         public static IWriteObject[] Create(ProfileSessionInfo info, string sessionId, long timestamp)
@@ -115,7 +116,22 @@ namespace CodeTrack.Engine
                     Fields = n.Fields.ToList()
                 }).ToList()
             };
-            return new IWriteObject[] { session, filters, rules, fields };
+            var chosen = info.AssemblyCollection == null ? new List<Domain.AssemblyInfo.Assembly>() : info.AssemblyCollection.Assemblies.Where(n => n.IsTracked != false).ToList();
+            if (chosen.Count == 0)
+                return new IWriteObject[] { session, filters, rules, fields };
+            var assemblies = new AssembliesTraceInfoWrite
+            {
+                Assemblies = chosen.Select(a => new AssemblyTraceInfoWrite
+                {
+                    FileName = a.Location ?? "",
+                    Types = a.Namespaces.SelectMany(n => n.Types).Where(t => a.IsTracked == true || t.IsTracked != false).Select(t => new TypeTraceInfoWrite
+                    {
+                        Token = t.Token,
+                        Methods = (t.AllMethods ?? t.Methods).Select(m => new MethodTraceInfoWrite { Token = m.Token, Trace = a.IsTracked == true || m.IsTracked }).ToList()
+                    }).ToList()
+                }).ToList()
+            };
+            return new IWriteObject[] { session, filters, rules, fields, assemblies };
         }
 
         /// <summary>Records as the raw files hold them: the version header, the records, a closing 0.</summary>

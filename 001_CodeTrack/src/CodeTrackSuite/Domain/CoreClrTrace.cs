@@ -181,7 +181,7 @@ namespace CodeTrack.Domain
 			if (string.IsNullOrEmpty(this.WorkingDirectory))
 				this.WorkingDirectory = Path.GetDirectoryName(this.Arguments.Trim('"'));
 
-			var environmentVariables = this.EnvironmentVariables == null ? null : this.EnvironmentVariables.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+			var environmentVariables = this.EnvironmentVariables == null ? null : this.EnvironmentVariables.Split(new char[] { ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
 			if (NinjaMode)
 			{
@@ -269,6 +269,7 @@ namespace CodeTrack.Domain
 			info.AddValue("ExtendedProperties", this.ExtendedProperties);
 			info.AddValue("IsInSamplingMode", this.IsInSamplingMode);
 			info.AddValue("IsInTracingMode", this.IsInTracingMode);
+			info.AddValue("IsInDeepTraceMode", this.IsInDeepTraceMode);
 			info.AddValue("NinjaText", this.NinjaText);
 			info.AddValue("NinjaMode", this.NinjaMode);
 			info.AddValue("ClrAssembly", this.ClrAssembly);

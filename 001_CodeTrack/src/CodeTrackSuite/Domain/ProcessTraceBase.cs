@@ -165,7 +165,7 @@ namespace CodeTrack.Domain
 				RegularTracingEnabled = ExtendedProperties.RegularTracingEnabled
 			};
 
-			var environmentVariables = this.EnvironmentVariables == null ? null : this.EnvironmentVariables.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+			var environmentVariables = this.EnvironmentVariables == null ? null : this.EnvironmentVariables.Split(new char[] { ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
 			Engine.Profile(this.Process, properties, beforePostProcessing, afterPostProcessing, this.Arguments, WorkingDirectory, environmentVariables, (ICodetrackApp)System.Windows.Application.Current);
 		}

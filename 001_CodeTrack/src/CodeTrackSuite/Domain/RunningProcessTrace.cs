@@ -95,14 +95,18 @@ namespace CodeTrack.Domain
 				{
 					try
 					{
-						Process hostProcess = null;
-						var resolver = Services.GetService<CodeTrack.Helpers.IResolverService>(Environment.Is64BitProcess ? Bitnesses.x64 : Bitnesses.x86, out hostProcess, this, false);
-						var extendedInfos = resolver.GetProcessInfo(Processes.Select(n => n.Id).ToArray());
-						ExtendedProcessInfo = Processes.ToDictionary(n => n, n => extendedInfos.FirstOrDefault(p => n.Id == p.ProcessId));
-						((System.ServiceModel.ICommunicationObject)resolver).Close();
+						// off the UI thread: the service hosted in this process would wait for it (WCF's synchronization context)
+						ExtendedProcessInfo = await Task.Run(() =>
+						{
+							Process hostProcess = null;
+							var resolver = Services.GetService<CodeTrack.Helpers.IResolverService>(Environment.Is64BitProcess ? Bitnesses.x64 : Bitnesses.x86, out hostProcess, this, false);
+							var extendedInfos = resolver.GetProcessInfo(Processes.Select(n => n.Id).ToArray());
+							((System.ServiceModel.ICommunicationObject)resolver).Close();
 
-						if (hostProcess != null)
-							hostProcess.Kill();
+							if (hostProcess != null)
+								hostProcess.Kill();
+							return Processes.ToDictionary(n => n, n => extendedInfos.FirstOrDefault(p => n.Id == p.ProcessId));
+						});
 					}
 					catch (Exception)
 					{

@@ -8,8 +8,7 @@ namespace CodeTrack.Helpers
 {
     /// <summary>
     /// An IIS Express process serving one site, as IISExpressHelper starts and stops it: iisexpress.exe (of the site's
-    /// bitness) run with the site's StartUpCommand. A site read from a running process has that process's whole command
-    /// line as its StartUpCommand, so there the program is taken from it.
+    /// bitness) run with the site's StartUpCommand (its arguments, also for a site read from a running process).
     /// </summary>
     public class IISExpress
     {
@@ -24,8 +23,6 @@ namespace CodeTrack.Helpers
         {
             var file = Path.Combine(Environment.GetFolderPath(webSite.AppPoolBitness == Bitnesses.x86 ? Environment.SpecialFolder.ProgramFilesX86 : Environment.SpecialFolder.ProgramFiles), "IIS Express", "iisexpress.exe");
             var arguments = webSite.StartUpCommand;
-            if (webSite.Process != null)
-                Common.Communication.Helpers.SplitPathToProcessAndArguments(webSite.StartUpCommand, out file, out arguments);
             return new IISExpress(Process.Start(new ProcessStartInfo(file, arguments ?? "") { UseShellExecute = false }));
         }
 

@@ -204,7 +204,10 @@ namespace CodeTrack.Helpers
                             foreach (ManagementObject Obj in retObjectCollection)
                             {
                                 object CommandLine = Obj["CommandLine"];
-                                webSite.StartUpCommand = CommandLine.ToString();
+                                // the arguments only, as for a site read from the config: the process isn't kept with the trace
+                                string program, arguments;
+                                Common.Communication.Helpers.SplitPathToProcessAndArguments(CommandLine.ToString(), out program, out arguments);
+                                webSite.StartUpCommand = arguments;
                                 break;
                             }
 

@@ -66,6 +66,7 @@ namespace CodeTrack.UC.Collect.Commands
                                                                    
                                                                    }
                                                                     Context.Trace.ExtendedProperties.ApplicationBase=Path.GetDirectoryName(diag.FileName);
+                                                                    Context.Trace.ExtendedProperties.AnalyzeAssemblies(diag.FileName);
                                                                     ((ProcessTrace)Context.Trace).FrameworkVersion = Context.Trace.ExtendedProperties.FrameworkVersion;
                                                                   	}catch(Exception)
                                                                   	{}

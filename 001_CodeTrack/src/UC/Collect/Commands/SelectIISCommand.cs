@@ -133,6 +133,7 @@ namespace CodeTrack.UC.Collect.Commands
                                                                        return;
                                                                    
                                                                    }
+                                                                   Context.Trace.ExtendedProperties.AnalyzeAssemblies(((IISTrace) Context.Trace).Path);
                                                                        ((IISTrace)Context.Trace).FrameworkVersion =
                                                                                     Context.Trace.ExtendedProperties.FrameworkVersion;
                                                                    if (Context.Trace.ExtendedProperties.Bitness == Bitnesses.x64 && 

@@ -37,6 +37,7 @@ namespace CodeTrack.UC.Collect.Commands
             var result = diag.ShowDialog();
             if (result.HasValue && result.Value == true)
             {
+                SettingsManager.LastDeepTraceDirectory = Path.GetDirectoryName(diag.FileName);
 
 
                 var data=JsonConvert.SerializeObject(Context.Trace.ExtendedProperties.MethodRuleSets);

@@ -36,6 +36,7 @@ namespace CodeTrack.UC.Collect.Commands
             var result = diag.ShowDialog();
             if (result.HasValue && result.Value == true)
             {
+                SettingsManager.LastFilterDirectory = Path.GetDirectoryName(diag.FileName);
 
 
                 var data=JsonConvert.SerializeObject(Context.Trace.ExtendedProperties.TraceFilters);

@@ -38,6 +38,7 @@ namespace CodeTrack.UC.Collect.Commands
             if (result.HasValue && result.Value == true && File.Exists(diag.FileName) &&
                 Path.GetExtension(diag.FileName) == ".ctd")
             {
+                SettingsManager.LastDeepTraceDirectory = Path.GetDirectoryName(diag.FileName);
 
 
 

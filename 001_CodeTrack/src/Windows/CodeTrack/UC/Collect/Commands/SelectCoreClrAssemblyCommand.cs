@@ -57,6 +57,7 @@ namespace CodeTrack.UC.Collect.Commands
                         return;
                     }
                     Context.Trace.ExtendedProperties.ApplicationBase = Path.GetDirectoryName(diag.FileName);
+                    Context.Trace.ExtendedProperties.AnalyzeAssemblies(diag.FileName);
                     ((CoreClrTrace) Context.Trace).FrameworkVersion=FrameworkVersions.CoreClr_2_0_Default;
                     Application.Current.Dispatcher.BeginInvoke((System.Action) waitDiag.Close);
 

@@ -22,9 +22,9 @@ namespace CodeTrack.UC.Collect.Commands
         protected override void OnExecute(object parameter)
         {
             var diag = new VistaOpenFileDialog();
-            var d = string.IsNullOrEmpty(SettingsManager.ProcessToTrace) ? null : Path.GetDirectoryName(SettingsManager.ProcessToTrace);
+            var d = string.IsNullOrEmpty(SettingsManager.LastCoreClrLocation) ? null : Path.GetDirectoryName(SettingsManager.LastCoreClrLocation);
             diag.InitialDirectory = d == null || Directory.Exists(d) ? d : Environment.GetLogicalDrives().First();
-            diag.FileName = SettingsManager.ProcessToTrace;
+            diag.FileName = SettingsManager.LastCoreClrLocation;
             diag.Filter = "Executable files|*.exe";
             var result = diag.ShowDialog();
 

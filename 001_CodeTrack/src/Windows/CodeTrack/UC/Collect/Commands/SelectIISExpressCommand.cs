@@ -104,6 +104,7 @@ namespace CodeTrack.UC.Collect.Commands
                     }));
                     return;
                 }
+                Context.Trace.ExtendedProperties.AnalyzeAssemblies(((IISExpressTrace)Context.Trace).Path);
                 ((IISExpressTrace)Context.Trace).FrameworkVersion = Context.Trace.ExtendedProperties.FrameworkVersion;
 
                 if (Context.Trace.ExtendedProperties.Bitness == Bitnesses.X64 &&

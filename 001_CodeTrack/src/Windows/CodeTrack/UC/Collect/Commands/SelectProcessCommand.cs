@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using CodeTrack.Commands;
@@ -36,7 +37,7 @@ namespace CodeTrack.UC.Collect.Commands
                
                   
                     Context.Trace.ExtendedProperties.ApplicationBase = Path.GetDirectoryName(trace.Process.MainModule.FileName);
-                    ((RunningProcessTrace) Context.Trace).FrameworkVersion=FrameworkVersions.NetFramework_4_0;
+                    ((RunningProcessTrace) Context.Trace).FrameworkVersion = CodeTrack.Helpers.ProcessHelper.CollectModules(trace.Process).Any(n => n.ModuleName.StartsWith("coreclr", StringComparison.InvariantCultureIgnoreCase)) ? FrameworkVersions.CoreClr : FrameworkVersions.NetFramework_4_0;
             });
             t.Start();
         }

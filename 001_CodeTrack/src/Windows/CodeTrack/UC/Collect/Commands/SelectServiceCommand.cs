@@ -63,6 +63,7 @@ namespace CodeTrack.UC.Collect.Commands
                         return;
                     }
                     Context.Trace.ExtendedProperties.ApplicationBase = Path.GetDirectoryName(path);
+                    Context.Trace.ExtendedProperties.AnalyzeAssemblies(path);
 
                     ((ServiceTrace) Context.Trace).FrameworkVersion=Context.Trace.ExtendedProperties.FrameworkVersion;
 

@@ -71,10 +71,10 @@ namespace CodeTrack.Tests
         /// throws; thread 2 calls Step(7) once. Timestamps in ms: thread 1 runs from 10 to 15, thread 2 from 20 to 21.
         /// Stack samples (1 ms each, the first starting at 10), a real-time stack node on thread 2 (Step, 2 ms, 3 calls,
         /// at 22), a GC, a GC suspension of thread 1, memory and process stats, and the session overview.
-        /// The module is this test assembly.
+        /// The module is this test assembly (at <paramref name="moduleFile"/>, if given, under <paramref name="assemblyName"/>).
         /// </summary>
         /// <returns>the trace's path without extension, as the PreProcessor takes it</returns>
-        public static string WriteSample(string directory, TracingLevels level, string name = "trace", string detail = "demo.exe", bool traceGC = true)
+        public static string WriteSample(string directory, TracingLevels level, string name = "trace", string detail = "demo.exe", bool traceGC = true, string assemblyName = "Demo", string moduleFile = null)
         {
             var session = new TracingSessionInfoWrite { TracingLevel = level, TraceGC = traceGC, SessionId = "session-1", Filename = name, DataDefGuid = "guid", TraceType = "Launch", Detail = detail };
             session.RuleSets.Add(new MethodRuleSetInfoWrite { Id = 1, Guid = "rs", Title = "Rules", Description = "mine", Author = "", AuthorContact = "", Version = "1", Category = "" });
@@ -92,7 +92,7 @@ namespace CodeTrack.Tests
             {
                 session, clock, process,
                 new ThreadCreationInfoWrite { CreationTime = 1 }, new ThreadNamedWrite { Name = "Worker 1" },
-                new ModuleInfoWrite { ModuleId = ModuleId, FileName = typeof(RawTraceWriter).Assembly.Location, AssemblyName = "Demo", ModuleName = "Demo.dll" },
+                new ModuleInfoWrite { ModuleId = ModuleId, FileName = moduleFile ?? typeof(RawTraceWriter).Assembly.Location, AssemblyName = assemblyName, ModuleName = "Demo.dll" },
                 Class(BaseClass, "Base", 0), Class(WorkerClass, "Worker", BaseClass),
                 Method(Run, "Run"),
                 Method(Step, "Step", new ParameterInfoWrite { Position = 1, ElementType = CorElementType.ELEMENT_TYPE_I4, Name = "count" }),

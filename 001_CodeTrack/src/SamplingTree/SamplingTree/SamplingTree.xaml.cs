@@ -12,6 +12,7 @@ using CodeTrack.Data;
 using CodeTrack.Data.InfoTree;
 using CodeTrack.Commands;
 using CodeTrack.Controls.SamplingTree.Commands;
+using CodeTrack.Controls.FlameGraph;
 using CodeTrack.Interfaces;
 
 namespace CodeTrack.Controls.SamplingTree
@@ -63,6 +64,53 @@ namespace CodeTrack.Controls.SamplingTree
             }, null);
 
             IsVisibleChanged += SamplingTree_IsVisibleChanged;
+
+            // the flame graph of the same items, sized by the store's timing mode
+            _FlameGraph = new FlameGraphPanel(n => FlameValue(n, default(TimingModes)), FlameTitle, n => ((SamplingTreeItem)n).SubItems, FlameToolTip,
+                n => n is SamplingTreeMethod ? FlameValue(n, ((SamplingTreeMethod)n).Store.TimingMode) : 0) { SamplingTreeOwner = this };
+            _FlameGraph.SetBinding(FlameGraphPanel.ItemsProperty, new System.Windows.Data.Binding("Items") { Source = this });
+            _FlameGraph.SetBinding(FlameGraphPanel.StoreProperty, new System.Windows.Data.Binding("Store") { Source = this });
+            _FlameGraphHost.Content = _FlameGraph;
+        }
+
+        readonly FlameGraphPanel _FlameGraph;
+
+        // a new value function makes the flame graph size its items anew
+        void UpdateFlameValueFunction()
+        {
+            var mode = Store == null ? default(TimingModes) : Store.TimingMode;
+            _FlameGraph.ValueFunction = n => FlameValue(n, mode);
+        }
+
+        void Store_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "TimingMode")
+                UpdateFlameValueFunction();
+        }
+
+        // a method's time in a timing mode (as Order sorts by); a thread's: its methods' together
+        static double FlameValue(object item, TimingModes mode)
+        {
+            var method = item as SamplingTreeMethod;
+            if (method == null) return ((SamplingTreeItem) item).SubItems.Sum(n => FlameValue(n, mode));
+            switch (mode)
+            {
+                case TimingModes.WallTime: return method.InnerDuration;
+                case TimingModes.Cycles: return method.RelativeThreadCycleDuration;
+                default: return method.OuterDuration;
+            }
+        }
+
+        static string FlameTitle(object item)
+        {
+            var method = item as SamplingTreeMethod;
+            return method == null ? item.ToString() : method.MethodName;
+        }
+
+        static Common.IToolTip FlameToolTip(object item, Func<object, double> value, Func<object, string> title)
+        {
+            var method = item as SamplingTreeMethod;
+            return new Data.ToolTip { Title = title(item), SubTitle = method == null ? "" : method.MethodFullName, Content = string.Format("{0:0.##}", value(item)) };
         }
 
         public ICommand CollapseCommand { get; set; }
@@ -384,12 +432,15 @@ namespace CodeTrack.Controls.SamplingTree
             if (oldVal != null)
             {
                 oldVal.InvalidationDispatcher.StoreInvalidated -= c.OnStoreInvalidation;
+                oldVal.PropertyChanged -= c.Store_PropertyChanged;
             }
             var newVal = e.NewValue as Store;
             if (newVal != null)
             {
                 newVal.InvalidationDispatcher.StoreInvalidated += c.OnStoreInvalidation;
+                newVal.PropertyChanged += c.Store_PropertyChanged;
             }
+            c.UpdateFlameValueFunction();
         }
 
         void OnStoreInvalidation(object sender, StoreInvalidatedEventArgs e)

@@ -38,13 +38,13 @@ namespace CodeTrack.Controls.Statistics {
             var std = GetStandardDeviation(imesecs);
             var med = GetMedian(imesecs);
 
-            Minimum = new TimeSpan(min);
-            Maximum = new TimeSpan(max);
+            Minimum = TimeSpan.FromMilliseconds(min);
+            Maximum = TimeSpan.FromMilliseconds(max);
             Range = new TimeSpan(range);
-            Sum = new TimeSpan(sum);
-            Average = new TimeSpan(avg);
-            StandardDeviation = new TimeSpan(std);
-            Median = new TimeSpan(med);
+            Sum = TimeSpan.FromMilliseconds(sum);
+            Average = TimeSpan.FromMilliseconds(avg);
+            StandardDeviation = TimeSpan.FromMilliseconds(std);
+            Median = TimeSpan.FromMilliseconds(med);
             Count = items.Count();
         }
 

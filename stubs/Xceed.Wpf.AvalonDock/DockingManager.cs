@@ -25,6 +25,10 @@ namespace Xceed.Wpf.AvalonDock
             DependencyProperty.Register(nameof(ActiveContent), typeof(object), typeof(DockingManager),
                 new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnActiveContentChanged));
 
+        public static readonly DependencyProperty LayoutItemTemplateSelectorProperty =
+            DependencyProperty.Register(nameof(LayoutItemTemplateSelector), typeof(DataTemplateSelector), typeof(DockingManager),
+                new FrameworkPropertyMetadata(null));
+
         static DockingManager()
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(DockingManager), new FrameworkPropertyMetadata(typeof(DockingManager)));
@@ -50,6 +54,15 @@ namespace Xceed.Wpf.AvalonDock
         {
             get { return GetValue(ActiveContentProperty); }
             set { SetValue(ActiveContentProperty, value); }
+        }
+
+        /// <summary>
+        /// Picks the template that shows a document's Content in its tab.
+        /// </summary>
+        public DataTemplateSelector LayoutItemTemplateSelector
+        {
+            get { return (DataTemplateSelector)GetValue(LayoutItemTemplateSelectorProperty); }
+            set { SetValue(LayoutItemTemplateSelectorProperty, value); }
         }
 
         private static void OnLayoutChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -158,7 +158,7 @@ namespace CodeTrack
                      documentPane = new LayoutDocumentPane();
                      analyzeViewModel.DockingManager.Layout.RootPanel.InsertChildAt(0, documentPane);
                   }
-                  documentPane.InsertChildAt(documentPane.ChildrenCount, new LayoutDocument() { Content = doc });
+                  documentPane.InsertChildAt(documentPane.ChildrenCount, new LayoutDocument() { Content = doc, Title = (string)doc.Header });
                   documentPane.SelectedContentIndex = documentPane.ChildrenCount - 1;
                }
             }

@@ -23,7 +23,7 @@ namespace CodeTrack.UC.Analyze.Commands
       var newDoc = new StoreViewDocument(Context, doc.Store);
       newDoc.AddToGroup(doc);
 
-      pane.InsertChildAt(pane.ChildrenCount, new LayoutDocument { Content = newDoc });
+      pane.InsertChildAt(pane.ChildrenCount, new LayoutDocument { Content = newDoc, Title = (string)newDoc.Header });
       pane.SelectedContentIndex = pane.ChildrenCount - 1;
     }
   }

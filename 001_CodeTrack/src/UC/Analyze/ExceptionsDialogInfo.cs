@@ -68,7 +68,7 @@ namespace CodeTrack.UC.Analyze
           ThreadId = n.ThreadId,
           Message = n.Message,
           Class = n.ExceptionClass,
-          Timestamp = Store.DateOffset + new System.TimeSpan((long)n.Timestamp * TimeSpan.TicksPerMillisecond),
+          Timestamp = Store.DateOffset + new System.TimeSpan((long)(n.Timestamp * TimeSpan.TicksPerMillisecond)),
         }).Where(n => n.Thread != null && n.Thread.IsVisible).ToArray();
     }
   }  

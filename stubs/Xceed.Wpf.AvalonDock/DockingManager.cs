@@ -57,7 +57,7 @@ namespace Xceed.Wpf.AvalonDock
         }
 
         /// <summary>
-        /// Picks the template that shows a document's Content in its tab.
+        /// Picks the template that shows a document's Content in its tab (LayoutContent.View).
         /// </summary>
         public DataTemplateSelector LayoutItemTemplateSelector
         {
@@ -72,11 +72,13 @@ namespace Xceed.Wpf.AvalonDock
             if (e.OldValue is LayoutRoot oldRoot)
             {
                 oldRoot.Updated -= manager.OnLayoutUpdated;
+                oldRoot.Manager = null;
             }
 
             if (e.NewValue is LayoutRoot newRoot)
             {
                 newRoot.Updated += manager.OnLayoutUpdated;
+                newRoot.Manager = manager;
             }
 
             manager.OnLayoutUpdated(null);

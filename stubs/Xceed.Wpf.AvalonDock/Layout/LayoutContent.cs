@@ -1,4 +1,6 @@
 // Stand-in for Xceed.Wpf.AvalonDock: holds only what CodeTrack calls.
+using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 
 namespace Xceed.Wpf.AvalonDock.Layout
@@ -11,6 +13,7 @@ namespace Xceed.Wpf.AvalonDock.Layout
     {
         private object _Content;
         private string _Title;
+        private ContentPresenter _View;
 
         public object Content
         {
@@ -24,6 +27,24 @@ namespace Xceed.Wpf.AvalonDock.Layout
 
                 _Content = value;
                 RaisePropertyChanged(nameof(Content));
+            }
+        }
+
+        /// <summary>
+        /// What shows Content in its tab, with the template the DockingManager's LayoutItemTemplateSelector picks.
+        /// Made once, so that each document keeps its own view while another one is shown.
+        /// </summary>
+        public ContentPresenter View
+        {
+            get
+            {
+                if (_View == null)
+                {
+                    _View = new ContentPresenter { ContentTemplateSelector = Root?.Manager?.LayoutItemTemplateSelector };
+                    _View.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(Content)) { Source = this });
+                }
+
+                return _View;
             }
         }
 

@@ -20,6 +20,11 @@ namespace Xceed.Wpf.AvalonDock.Layout
         }
 
         /// <summary>
+        /// The DockingManager showing this layout.
+        /// </summary>
+        internal DockingManager Manager { get; set; }
+
+        /// <summary>
         /// Raised with the element whose children or selection changed.
         /// </summary>
         internal event Action<LayoutElement> Updated;

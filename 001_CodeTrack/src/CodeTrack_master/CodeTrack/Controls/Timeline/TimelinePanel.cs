@@ -613,11 +613,6 @@ namespace CodeTrack.Controls.Timeline
         private static void OnCustomCommandsPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             TimelinePanel panel = (TimelinePanel)d;
-            // a view shown for another document hands its buttons on from the toolbar of the previous one
-            var previous = e.OldValue as IList<object>;
-            if (previous != null)
-                foreach (object command in panel._CustomCommands)
-                    previous.Remove(command);
             panel.UpdateCommands();
         }
 

@@ -12,7 +12,8 @@ namespace Xceed.Wpf.AvalonDock
     /// <summary>
     /// Shows a layout tree: panels side by side, each document pane as tabs with a close button.
     /// ActiveContent is the Content of the document last selected; closing a tab takes the
-    /// document out of its pane and raises DocumentClosed.
+    /// document out of its pane, shows the pane's last one and raises DocumentClosed. Each document is shown by
+    /// its own view (LayoutContent.View), with the template that LayoutItemTemplateSelector picks.
     /// </summary>
     [ContentProperty(nameof(Layout))]
     public class DockingManager : Control
@@ -144,6 +145,8 @@ namespace Xceed.Wpf.AvalonDock
             if (document.Parent is LayoutDocumentPane pane)
             {
                 pane.Children.Remove(document);
+                // the last document is shown, the one DocumentClosed's handler makes the active one
+                pane.SelectedContentIndex = pane.ChildrenCount - 1;
                 DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(document));
             }
         }

@@ -75,6 +75,8 @@ namespace CodeTrack.UC.Analyze
             get { return _ActiveDocument; }
             set
             {
+                // set when a document is opened, shown or closed: the open documents may have changed too
+                OnPropertyChanged("AllDocuments");
                 if (_ActiveDocument == value) return;
                 _ActiveDocument = value;
                 OnPropertyChanged("ActiveDocument");

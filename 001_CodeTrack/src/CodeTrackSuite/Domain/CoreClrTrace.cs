@@ -190,8 +190,8 @@ namespace CodeTrack.Domain
 
 				Common.Communication.Helpers.SplitPathToProcessAndArguments(NinjaText, out process, out arguments);
 
-				Engine.Profile(process, properties, beforePostProcessing, afterPostProcessing, arguments, WorkingDirectory, environmentVariables, (ICodetrackApp)Application.Current);
 				properties.Detail = NinjaText;
+				Engine.Profile(process, properties, beforePostProcessing, afterPostProcessing, arguments, WorkingDirectory, environmentVariables, (ICodetrackApp)Application.Current);
 			}
 			else
 			{
@@ -251,6 +251,8 @@ namespace CodeTrack.Domain
 		public CoreClrTrace(SerializationInfo info, StreamingContext context)
 		{
 			Engine = new ProfileEngine();
+			if (info.GetBoolean("Engine.IsPaused"))
+				Engine.Pause();
 			Init(info, context);
 
 			this._ExtraArguments = info.GetString("ExtraArguments");

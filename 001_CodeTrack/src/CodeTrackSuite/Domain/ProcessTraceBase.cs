@@ -211,6 +211,8 @@ namespace CodeTrack.Domain
 		public ProcessTraceBase(SerializationInfo info, StreamingContext context)
 		{
 			Engine = new ProfileEngine();
+			if (info.GetBoolean("Engine.IsPaused"))
+				Engine.Pause();
 			Init(info, context);
 
 			Arguments = info.GetString("Arguments");

@@ -162,7 +162,9 @@ namespace CodeTrack.UC.Analyze
       {
         var myStore = Store;
         Store = null;
-        myStore.Dispose();
+        // a linked tab still open shows the same trace
+        if (Group == null || Group.Documents.Count == 0)
+          myStore.Dispose();
       }), DispatcherPriority.ApplicationIdle);
       GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
     }

@@ -15,6 +15,7 @@ using CodeTrack.Common.TraceFiltering;
 
 namespace CodeTrack.Domain
 {
+    [DataContract]
     [Serializable()]
     public class ExtendedTraceProperties : NotifyingEntity, IResolveNotificationService, ISerializable
     {

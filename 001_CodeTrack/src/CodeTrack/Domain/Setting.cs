@@ -5,6 +5,7 @@ using System.Runtime.Serialization;
 
 namespace CodeTrack.Domain
 {
+    [DataContract]
     [Serializable]
     public class Setting : NotifyingEntity, ISerializable
     {

@@ -8,6 +8,7 @@ using System.Windows.Media.Imaging;
 
 namespace CodeTrack.Domain
 {
+    [DataContract]
     [Serializable]
     public class SettingsTab : NotifyingEntity, ISerializable
     {

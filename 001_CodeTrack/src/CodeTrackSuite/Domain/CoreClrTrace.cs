@@ -179,7 +179,7 @@ namespace CodeTrack.Domain
 			};
 
 			if (string.IsNullOrEmpty(this.WorkingDirectory))
-				this.WorkingDirectory = Path.GetDirectoryName(this.Arguments.Trim('"'));
+				this.WorkingDirectory = Path.GetDirectoryName(this.ClrAssembly.Trim('"'));
 
 			var environmentVariables = this.EnvironmentVariables == null ? null : this.EnvironmentVariables.Split(new char[] { ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 

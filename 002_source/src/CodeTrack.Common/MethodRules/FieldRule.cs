@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 
 namespace CodeTrack.Common.MethodRules
 {
+    [DataContract]
     [Serializable]
     public class FieldRule : NotifyingEntity, ISerializable
     {

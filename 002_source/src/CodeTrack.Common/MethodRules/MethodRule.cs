@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 
 namespace CodeTrack.Common.MethodRules
 {
+    [DataContract]
     [Serializable]
     public class MethodRule : NotifyingEntity, ISerializable
     {

@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 
 namespace CodeTrack.Common.MethodRules
 {
+    [DataContract]
     [Serializable]
     #pragma warning disable 659
     public class MethodRuleSet : NotifyingEntity, IMethodRuleSet, ISerializable

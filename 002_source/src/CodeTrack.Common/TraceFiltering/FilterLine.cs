@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 
 namespace CodeTrack.Common.TraceFiltering
 {
+    [DataContract]
     [Serializable]
     #pragma warning disable 659
     public class FilterLine : NotifyingEntity, ISerializable

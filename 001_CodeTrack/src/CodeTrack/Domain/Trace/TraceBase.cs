@@ -14,6 +14,7 @@ using CodeTrack.UC.Collect;
 
 namespace CodeTrack.Domain
 {
+	[DataContract]
 	[Serializable]
 	public abstract class TraceBase : NotifyingEntity, ISerializable
 	{

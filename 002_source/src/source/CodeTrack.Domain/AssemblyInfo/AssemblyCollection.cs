@@ -27,7 +27,8 @@ namespace CodeTrack.Domain.AssemblyInfo
 		}
 
 		/// <summary>
-		/// Recalculates the tracked state of the namespaces and assemblies after the types below them changed.
+		/// Recalculates the tracked state of the types, namespaces and assemblies from their methods (a collection read
+		/// back from the resolver carries only the methods' states); a type without methods has nothing to trace.
 		/// </summary>
 		public void RescanTracking()
 		{
@@ -35,7 +36,8 @@ namespace CodeTrack.Domain.AssemblyInfo
 			{
 				foreach (var ns in assembly.Namespaces)
 				{
-					ns.IsTracked = Combine(ns.Types.Select(t => t.IsTracked));
+					ns.Types.ForEach(t => t.UpdateIsTracked());
+					ns.IsTracked = Combine(ns.Types.Where(t => t.Methods.Count + t.Properties.Count > 0).Select(t => t.IsTracked));
 				}
 				assembly.IsTracked = Combine(assembly.Namespaces.Select(n => n.IsTracked));
 			}

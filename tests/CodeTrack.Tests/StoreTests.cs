@@ -76,6 +76,23 @@ namespace CodeTrack.Tests
             return Tree(store.SamplingThreadNodes.Cast<SamplingTreeThread>().Single(n => n.ThreadId == threadId));
         }
 
+        // the flame graph's rows: each depth's first item (as it finds them, depth first over the threads' trees), then
+        // along RightNeighbour
+        private static string FlameRows(Store store)
+        {
+            var heads = new Dictionary<int, SamplingTreeItem>();
+            var depth = 0;
+            foreach (SamplingTreeItem node in store.SamplingThreadNodes)
+                node.Accept(new GenericVisitor((item, row) => { if (!heads.ContainsKey(row)) heads[row] = item; }), ref depth);
+            return string.Join("/", heads.OrderBy(n => n.Key).Select(n =>
+            {
+                var names = new List<string>();
+                for (var item = n.Value; item != null; item = item.RightNeighbour)
+                    names.Add((item as SamplingTreeMethod)?.MethodName ?? item.ToString());
+                return string.Join(" ", names);
+            }));
+        }
+
         private static string Figures(Store store)
         {
             return string.Join(" ", store.AllMethods.Values.OrderBy(n => n.Name).Select(n => string.Format(CultureInfo.InvariantCulture, "{0}:{1},{2},{3}", n.Name, n.Count, n.OuterDuration, n.OwnOuterDuration)));
@@ -166,6 +183,18 @@ namespace CodeTrack.Tests
         }
 
         [Fact]
+        public void CollapseAllCollapsesTheInfoTreeDownToItsMethods()
+        {
+            var store = Open(rawdata.TracingLevels.Tracing);
+
+            // as the info tree's Expand all and Collapse all do
+            store.AllItems.AsParallel().ForAll(n => n.IsExpanded = true);
+            store.AllItems.OfType<InfoTreeModule>().Reverse().ForEach(n => n.Collapse());
+            Assert.Equal(3, store.AllItems.OfType<InfoTreeMethod>().Count());
+            Assert.All(store.AllItems, n => Assert.False(n.IsExpanded));
+        }
+
+        [Fact]
         public void ASampledTraceMakesItsTreesAndVirtualCallsOfTheSamples()
         {
             var store = Open(rawdata.TracingLevels.Sampling);
@@ -191,13 +220,26 @@ namespace CodeTrack.Tests
         }
 
         [Fact]
+        public void TheFlameGraphsRowsChainEachDepthsItemsLeftToRightAtEachBuild()
+        {
+            var store = Open(rawdata.TracingLevels.Sampling);
+            store.InvalidationDispatcher.Dispose();
+            Assert.Equal("Worker 1 Worker 2/Run Step/Step Fail", FlameRows(store));
+
+            store.UpdateThreadFilter(null, store.AllThreads.Select(n => new ThreadState(n) { Visible = n.ThreadId == Thread2 }).ToList(), null);
+            Assert.Equal("Worker 2/Step", FlameRows(store));
+        }
+
+        [Fact]
         public void AThreadFilterOrARangeNarrowsTheCallsAndTheTrees()
         {
             var store = Open(rawdata.TracingLevels.Tracing);
             store.InvalidationDispatcher.Dispose();
 
             var threads = store.AllThreads.Select(n => new ThreadState(n) { Visible = n.ThreadId == Thread2 }).ToList();
+            var modules = store.Modules;
             store.UpdateThreadFilter(null, threads, null);
+            Assert.NotSame(modules, store.Modules);
             Assert.False(store.GetThread(Thread1, Pid).IsVisible);
             Assert.Equal("Step Step", string.Join(" ", store.Calls.Select(n => store.GetCallMethodName(n))));
             Assert.Equal(new long[] { 100000, 140000, 0, 140000 }, new[] { store.Minimum, store.Maximum, store.FullRangeMinimumTime, store.FullRangeMaximumTime });

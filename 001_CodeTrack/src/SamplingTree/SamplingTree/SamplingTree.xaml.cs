@@ -158,7 +158,7 @@ namespace CodeTrack.Controls.SamplingTree
         static void OnItemsPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var c = (SamplingTree) d;
-            c.SetCurrentValue(PrevNextItemsProperty, null);
+            c.SetCurrentValue(PrevNextItemsProperty, new List<SamplingTreeMethod>());
             c.AllSamplingMethods = c.Items == null
                 ? null
                 : c.Items.SelectMany(n =>

@@ -7,6 +7,7 @@ namespace CodeTrack.Common
     {
         public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
         {
+            if (items == null) return;
             foreach (var item in items)
                 action(item);
         }

@@ -258,7 +258,21 @@ namespace CodeTrack.Data
                 module.Namespaces = module.Namespaces;
                 module.RefreshColors();
             }
+            // a new array, so that the info tree shows the recalculated figures
+            Modules = Modules.ToArray();
             AllItems = AllTreeItems();
+
+            // the flame graph walks each depth from its first item to the right, in the order it visits the threads' trees
+            var rowEnds = new Dictionary<int, SamplingTreeItem>();
+            var depth = 0;
+            foreach (var node in threadNodes)
+                node.Accept(new GenericVisitor((item, row) =>
+                {
+                    SamplingTreeItem left;
+                    if (rowEnds.TryGetValue(row, out left))
+                        left.RightNeighbour = item;
+                    rowEnds[row] = item;
+                }), ref depth);
 
             _ThreadNodes = threadNodes.ToArray();
             _CombinedNodes = combinedNodes;

@@ -98,7 +98,7 @@ namespace CodeTrack.App.Tests
 
             string users = Path.Combine(_Folder, "Users.txt");
             User user = null;
-            for (int i = 0; i < 100 && user == null; i++)
+            for (int i = 0; i < 100 && (user == null || !FeedbackService.UserIdSet); i++)
             {
                 Thread.Sleep(100);
                 user = File.Exists(users) ? File.ReadAllLines(users).Select(JsonConvert.DeserializeObject<User>).FirstOrDefault(n => n.Email == _Contact) : null;

@@ -19,6 +19,7 @@ namespace CodeTrack.UC.Analyze
             if (doc == null) return;
             
             Store store = doc.Store;
+            if (store == null) return;
             var threads = store.AllThreads.Select(n => new ThreadState(n)).ToArray();
             var viewThreads = new ObservableCollection<ThreadState>(store.AllThreads.Select(n => new ThreadState(n)));
             FloatingDialog diag = new FloatingDialog(new Interaction

@@ -42,7 +42,7 @@ namespace CodeTrack.Helpers
                             foreach (string fullPath in System.IO.Directory.GetFiles(path, "*.svc", SearchOption.AllDirectories))
                             {
                                 string url = "http://localhost" + siteDir.Path.Substring(len);
-                                url = url + "/" + System.IO.Path.GetFileName(fullPath);
+                                url = url + "/" + fullPath.Substring(path.Length).TrimStart('\\', '/').Replace('\\', '/');
                                 apps.Add(new IISItemInfo()
                                 {
                                     Path = fullPath,
@@ -160,7 +160,7 @@ namespace CodeTrack.Helpers
                                 lstSites.Add(new IISItemInfo()
                                 {
                                     Path = file,
-                                    Url = "http://localhost" + path + "/" + System.IO.Path.GetFileName(file),
+                                    Url = "http://localhost" + path + "/" + file.Substring(physicalPath.Length).TrimStart('\\', '/').Replace('\\', '/'),
                                     Description = path + "/" + System.IO.Path.GetFileName(file),
                                     AppPoolBitness = Environment.Is64BitOperatingSystem && !sm.ApplicationPools[appPool].Enable32BitAppOnWin64 ? Bitnesses.x64 : Bitnesses.x86
                                 });

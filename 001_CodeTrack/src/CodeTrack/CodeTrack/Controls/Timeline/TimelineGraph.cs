@@ -173,7 +173,7 @@ namespace CodeTrack.Controls.Timeline
 
         private void UpdateSeries()
         {
-            if (Owner == null || Owner.Store == null || Owner.Store.ProcessStats == null)
+            if (Owner == null || Owner.Store == null || Owner.Store.ProcessStats == null || Owner.Store.ProcessStats.Count == 0)
             {
                 _LastSeries = null;
                 AdaptRangeToOwner(true);

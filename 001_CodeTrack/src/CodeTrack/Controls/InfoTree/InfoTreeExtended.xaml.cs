@@ -450,7 +450,7 @@ namespace CodeTrack.Controls.InfoTree
                     case StoreInvalidationEventKinds.StoreCalculationStarted:
                         if (!e.OriginPath.Has(this))  // Update if the store invalidation was not caused by "this"
                         {
-                            var item = AllItems.FirstOrDefault(n => n._SourceItem == Store.GetSelectedInfoTreeItem());
+                            var item = AllItems?.FirstOrDefault(n => n._SourceItem == Store.GetSelectedInfoTreeItem());
                             SetCurrentValue(SelectedTreeItemProperty, item);
                         }
                         break;

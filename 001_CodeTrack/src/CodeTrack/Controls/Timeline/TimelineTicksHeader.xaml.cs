@@ -355,7 +355,7 @@ namespace CodeTrack.Controls.Timeline
                     Owner.ZoomOut(1.75, pos);
 
 
-                _RangeUnderMouse = GetRange(GetTimestampFromPos(pos));
+                _RangeUnderMouse = GetRange(GetTimestampFromPos(pos)) ?? Range.Zero;
             }
         }
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
@@ -468,7 +468,7 @@ namespace CodeTrack.Controls.Timeline
                 }
                 else
                 {
-                    _RangeUnderMouse = GetRange(GetTimestampFromPos(pos));
+                    _RangeUnderMouse = GetRange(GetTimestampFromPos(pos)) ?? Range.Zero;
                     TimelineMarker itemUnderMouse = Owner.Store.TimelineMarkers.FirstOrDefault(n => Math.Abs(n.Timestamp.Ticks - timestamp.Ticks) <= tolerance);
                     if (sw.Elapsed.Ticks - lastMouseUpTicks < (TimeSpan.FromMilliseconds(DoubleClickMs).Ticks))
                     {

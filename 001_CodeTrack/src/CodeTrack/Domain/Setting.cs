@@ -131,11 +131,23 @@ namespace CodeTrack.Domain
             this.Title = info.GetString("Title");
             var t = info.GetString("Type");
             if (t != null)
-                this.Type = Type.GetType(t);
+                this.Type = ResolveType(t);
             else
                 this.Type = null;
             this.Value = Type == null ? null : info.GetValue("Value", Type);
             this.IsDynamic = info.GetBoolean("IsDynamic");
+        }
+
+        private static System.Type ResolveType(string name)
+        {
+            var type = System.Type.GetType(name);
+            if (type != null) return type;
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                type = assembly.GetType(name);
+                if (type != null) return type;
+            }
+            return null;
         }
     }
 }

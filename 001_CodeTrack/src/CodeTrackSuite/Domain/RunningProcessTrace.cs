@@ -372,8 +372,11 @@ namespace CodeTrack.Domain
 			if (selPorcess != null)
 				this.Process = selPorcess;
 
+			if (Processes == null)
+				return;
+
 			//Make sure the process is still in the current available processes list
-			var newProcess = Processes.FirstOrDefault(n =>
+			var newProcess = Processes.FirstOrDefault(n => selPorcess != null && n.Id == selPorcess.Id) ?? Processes.FirstOrDefault(n =>
 			{
 				try
 				{

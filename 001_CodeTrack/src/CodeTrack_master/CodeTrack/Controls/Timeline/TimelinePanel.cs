@@ -82,6 +82,8 @@ namespace CodeTrack.Controls.Timeline
                      this.Dispatcher.Invoke(
                         () =>
                         {
+                            if (Store == null)
+                                return;
                             CurrentTick = Math.Max(0, p.GetPosition(this).X + HorizontalOffset) * TicksPerPixel;
                             CurrentTime = new DateTime((long)(Store.DateOffset.Ticks + CurrentTick));
                         }
@@ -763,7 +765,7 @@ namespace CodeTrack.Controls.Timeline
             if (!item.HasValue)
                 return;
 
-            SetHorizontalOffset(item.Value.Start / TicksPerPixel);
+            SetHorizontalOffset((item.Value.Start - (Store?.Minimum ?? 0)) / TicksPerPixel);
         }
 
         /// <summary>
@@ -844,7 +846,7 @@ namespace CodeTrack.Controls.Timeline
 
             if (minStart < left || maxStop > right)
             {
-                double offsetX = Math.Max(0, (minStart / TicksPerPixel));
+                double offsetX = Math.Max(0, ((minStart - this.Store.Minimum) / TicksPerPixel));
 
                 this.SetHorizontalOffset(offsetX);
             }
@@ -1733,7 +1735,7 @@ namespace CodeTrack.Controls.Timeline
                     break;
             }
 
-            if (!newItem.HasValue)
+            if (!newItem.HasValue || newItem.Value == 0)
                 newItem = currentItem;
 
             SelectedItems = new ObservableCollection<long>() { newItem.Value };

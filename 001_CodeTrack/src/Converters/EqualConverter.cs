@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Windows.Data;
 
 namespace CodeTrack.Converters
 {
@@ -12,7 +13,7 @@ namespace CodeTrack.Converters
 
         protected override object OnConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return parameter;
+            return Equals(value, true) ? parameter : Binding.DoNothing;
         }
     }
 }

@@ -512,6 +512,8 @@ namespace CodeTrack.Controls.FlameGraph
                     if (items.Any())
                     {
                         Func<object, double> _ValueFunc = ValueFunction;
+                        double totalWidth = 0.0;
+                        int maxRow = 0;
                         List<object> allItems = await Task.Run(() =>
                         {
                             List<object> ret = new List<object>();
@@ -520,9 +522,9 @@ namespace CodeTrack.Controls.FlameGraph
                                 ret.Add(n);
                                 if (depth == 0)
                                 {
-                                    _TotalItemWidth += _ValueFunc(n);
+                                    totalWidth += _ValueFunc(n);
                                 }
-                                _MaxRow = Math.Max(_MaxRow, depth);
+                                maxRow = Math.Max(maxRow, depth);
                             });
                             int startDepth = 0;
                             foreach (SamplingTreeItem item in items)
@@ -531,6 +533,8 @@ namespace CodeTrack.Controls.FlameGraph
                             }
                             return ret;
                         });
+                        _TotalItemWidth = totalWidth;
+                        _MaxRow = maxRow;
                         _FlameColors = new GradientStopCollection();
                         List<double> sortedDistinct = await Task.Run(() =>
                         {

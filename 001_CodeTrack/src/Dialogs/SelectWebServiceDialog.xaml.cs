@@ -98,9 +98,9 @@ namespace CodeTrack.Dialogs
             FrameworkVersion = null;
             if (this.SelectedService != null && !string.IsNullOrEmpty(this.SelectedService.Path) && File.Exists(this.SelectedService.Path))
             {
-                var fileContents = File.ReadAllText(this.SelectedService.Path);
                 try
                 {
+                    var fileContents = File.ReadAllText(this.SelectedService.Path);
                     var exp = new Regex("Service\\=\\\"([^\\\"]*?)\\\"");
                     var match = exp.Match(fileContents);
                     var service = match.Groups[1].Value;
@@ -110,7 +110,9 @@ namespace CodeTrack.Dialogs
                         var assemblyName = string.Join(",", parts.Skip(1)).Trim();
                         foreach (var file in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(this.SelectedService.Path), "bin"), "*.dll", SearchOption.TopDirectoryOnly))
                         {
-                            var an = AssemblyName.GetAssemblyName(file);
+                            AssemblyName an;
+                            try { an = AssemblyName.GetAssemblyName(file); }
+                            catch (BadImageFormatException) { continue; }
                             if (an.Name == assemblyName)
                             {
                                 this.SelectedServiceAssembly = file;
@@ -181,7 +183,9 @@ namespace CodeTrack.Dialogs
         {
             foreach (var file in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(this.SelectedService.Path), "bin"), "*.dll", SearchOption.TopDirectoryOnly))
             {
-                var an = AssemblyName.GetAssemblyName(file);
+                AssemblyName an;
+                try { an = AssemblyName.GetAssemblyName(file); }
+                catch (BadImageFormatException) { continue; }
                 if (an.FullName == args.Name)
                 {
                     return System.Reflection.Assembly.ReflectionOnlyLoadFrom(file);

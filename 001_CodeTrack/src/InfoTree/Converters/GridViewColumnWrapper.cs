@@ -13,7 +13,7 @@ namespace CodeTrack.Controls.InfoTree.Converters
 		{
 			_Other = other;
 			_WidthAdjustment = widthAdjustment;
-			((INotifyPropertyChanged) _Other).PropertyChanged += HandlePropertyChanged;
+			PropertyChangedEventManager.AddHandler((INotifyPropertyChanged) _Other, HandlePropertyChanged, string.Empty);
 		}
 
 		private void HandlePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -16,6 +16,10 @@ namespace CodeTrack.Controls.InfoTree.Converters
 			}
 
 			var listView = values[1] as ListView;
+			if (listView == null)
+			{
+				return new Thickness(0);
+			}
 			var positionOfListView = listView.PointToScreen(new Point(0, 0));
 			var positionOfContentPresenter = lvi.PointToScreen(new Point(0, 0));
 			var relative = lvi.TranslatePoint(new Point(0, 0), listView);

@@ -358,7 +358,7 @@ namespace CodeTrack.Controls.SamplingTree
 
         SamplingTreeMethod GetSamplingMethod(InfoTreeMethod item)
         {
-            if (item == null) return null;
+            if (item == null || AllSamplingMethods == null) return null;
             SamplingTreeMethod[] arr;
             AllSamplingMethods.TryGetValue(item._offset, out arr);
             if (arr == null) return null;

@@ -36,8 +36,15 @@ namespace CodeTrack.UC.Collect.Commands
             {
                
                   
+                try
+                {
                     Context.Trace.ExtendedProperties.ApplicationBase = Path.GetDirectoryName(trace.Process.MainModule.FileName);
                     ((RunningProcessTrace) Context.Trace).FrameworkVersion = CodeTrack.Helpers.ProcessHelper.CollectModules(trace.Process).Any(n => n.ModuleName.StartsWith("coreclr", StringComparison.InvariantCultureIgnoreCase)) ? FrameworkVersions.CoreClr : FrameworkVersions.NetFramework_4_0;
+                }
+                catch (Exception)
+                {
+                    Application.Current.Dispatcher.Invoke(() => Context.Trace.Interaction.Content = null);
+                }
             });
             t.Start();
         }

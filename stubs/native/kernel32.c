@@ -5,7 +5,7 @@
 #include <string.h>
 #include <unistd.h>
 
-void CopyMemory(void *dest, const void *src, uint32_t count)
+void RtlMoveMemory(void *dest, const void *src, uint32_t count)
 {
     memmove(dest, src, count);
 }

@@ -466,7 +466,7 @@ namespace CodeTrack.Common.Communication
 		[DllImport(KERNEL32)]
 		public static extern void CopyMemory(IntPtr dest, IntPtr src, uint count);
 
-		[DllImport(KERNEL32, EntryPoint = "CopyMemory")]
+		[DllImport(KERNEL32, EntryPoint = "RtlMoveMemory")]
 		public static unsafe extern void MemCpy(void* dest, void* src, int count);
 
 		[DllImport("kernel32", SetLastError = true)]

@@ -57,7 +57,7 @@ namespace CodeTrack.Domain.AssemblyInfo
 		private bool _IsTracked;
 
 		[DataMember]
-		public bool IsTracked { get { return _IsTracked; } set { if (_IsTracked == value) return; _IsTracked = value; OnPropertyChanged("IsTracked"); Type.UpdateIsTracked(); Type.Namespace.Assembly.AssemblyCollection?.RescanTracking(); } }
+		public bool IsTracked { get { return _IsTracked; } set { if (_IsTracked == value) return; _IsTracked = value; OnPropertyChanged("IsTracked"); if (Type == null) return; Type.UpdateIsTracked(); Type.Namespace.Assembly.AssemblyCollection?.RescanTracking(); } }
 
 		public void SetIsTrackedLite(bool? value)
 		{

@@ -74,7 +74,7 @@ namespace CodeTrack.Helpers
             var size = ReadPointer(process, parameters + (is32Bit ? 0x290 : 0x3F0), is32Bit);
             var block = Read(process, environment, (int)size.ToInt64());
             var variables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var entry in Encoding.Unicode.GetString(block).Split('\0'))
+            foreach (var entry in Encoding.Unicode.GetString(block).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var split = entry.IndexOf('=', 1);
                 if (split > 0)

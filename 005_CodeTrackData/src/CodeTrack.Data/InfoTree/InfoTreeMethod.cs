@@ -36,6 +36,8 @@ namespace CodeTrack.Data.InfoTree
             _methodFullName = other._methodFullName;
             this.Parameters = other.Parameters;
             this.Type = other.Type;
+            this.Token = other.Token;
+            this.RuleSetIds = other.RuleSetIds;
         }
 
         public bool IsGeneric

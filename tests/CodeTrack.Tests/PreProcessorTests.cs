@@ -192,6 +192,11 @@ namespace CodeTrack.Tests
 
             var info = SessionOverviewReader.Read(file);
             Assert.Equal("p 3 m s", string.Join(" ", info.ProcessName, info.ProcessPid, info.Machinename, info.SessionId));
+
+            // a raw trace whose overview holds no more than its header yet, as while it is being written, is listed by its file
+            var ctb = Path.Combine(_Dir, "fresh_1_2.ctb");
+            File.WriteAllBytes(Path.Combine(_Dir, "fresh.pso"), new byte[64]);
+            Assert.Equal(ctb, SessionOverviewReader.ReadRaw(ctb).Filename);
         }
 
         [Fact]

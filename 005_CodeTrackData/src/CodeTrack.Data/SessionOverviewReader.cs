@@ -111,6 +111,9 @@ namespace CodeTrack.Data
 				var bytes = new byte[stream.Length];
 				stream.Read(bytes, 0, bytes.Length);
 
+				if (bytes.Length <= HeaderSize)
+					return new TraceSessionInfo { Filename = ctbFile };
+
 				fixed (byte* pbytes = &bytes[HeaderSize])
 				{
 					byte* ptr = pbytes;

@@ -19,7 +19,7 @@ namespace CodeTrack.Data
         // by start within a lane, in one block of memory; a call's id (a "call pointer") is its address there. The Store writes
         // and reads the two fields through the pointer, so that it loads where Call's type can't: Call's colour tables are
         // WPF types, which Mono lacks.
-        private static readonly int CallSize = 1 + IntPtr.Size;
+        private static readonly int CallSize = 1 + sizeof(long);
 
         private sealed class CallBlock
         {

@@ -243,12 +243,17 @@ namespace CodeTrack.Tests
             };
             var repository = cls(602, "Repository`1", 600);
             repository.GenericArguments = new List<rawdata.ClassIdXWrite> { new rawdata.ClassIdXWrite { Id = 601 } };
-            WriteFile(trace + "_" + Pid + "_13.ctb", new[] { cls(600, "RepositoryBase", 0), cls(601, "OrderService", 0), repository });
+            // a deferred class, reported by two threads
+            var pending = cls(603, "Pending", 0);
+            pending.ClassId.IsDeferred = true;
+            WriteFile(trace + "_" + Pid + "_13.ctb", new[] { cls(600, "RepositoryBase", 0), cls(601, "OrderService", 0), repository, pending });
+            WriteFile(trace + "_" + Pid + "_14.ctb", new[] { pending });
             using (var c = Open(Process(trace)))
             {
                 var read = All<ClassInfo>(c).Single(n => n.Name == "Repository`1");
                 Assert.Equal("OrderService", c.Get<ClassInfo>(read.GenericArgumentOffsets.Single()).Name);
                 Assert.Equal("RepositoryBase", c.Get<ClassInfo>(read.ParentClassOffset).Name);
+                Assert.Single(All<ClassInfo>(c), n => n.Name == "Pending");
             }
         }
 

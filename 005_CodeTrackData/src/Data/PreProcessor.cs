@@ -2284,7 +2284,7 @@ namespace CodeTrack.Data
 					var classInfo = item.ClassInfo;
 					var infos = infoCollections[item.ProcessId];
 					long val;
-					if (!infos.ClassInfos.TryGetValue(classInfo.ClassId.Id, out val))
+					if (!(classInfo.ClassId.IsDeferred ? infos.DeferredClassInfos : infos.ClassInfos).TryGetValue(classInfo.ClassId.Id, out val))
 					{
 						var cwt = new processedData.ClassInfoWrite();
 						cwt.ModuleOffset = (int)TryFindOffset(classInfo.ModuleId, infos.ModuleInfos);

@@ -116,32 +116,32 @@ namespace CodeTrack.Common.Communication
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static int Read7BitEncodedInt32(this BinaryReader reader)
 		{
-			int num = 0;
-			int num2 = 0;
+			int value = 0;
+			int shift = 0;
 			byte b;
 			do
 			{
-				if (num2 == 35)
+				if (shift == 35)
 				{
 					throw new FormatException("Format_Bad7BitInt32");
 				}
 				b = reader.ReadByte();
-				num |= (int)(b & 127) << num2;
-				num2 += 7;
+				value |= (int)(b & 127) << shift;
+				shift += 7;
 			}
 			while ((b & 128) != 0);
-			return num;
+			return value;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static void Write7BitEncodedInt32(this BinaryWriter writer, int value)
 		{
-			uint num;
-			for (num = (uint)value; num >= 128u; num >>= 7)
+			uint remaining;
+			for (remaining = (uint)value; remaining >= 128u; remaining >>= 7)
 			{
-				writer.Write((byte)(num | 128u));
+				writer.Write((byte)(remaining | 128u));
 			}
-			writer.Write((byte)num);
+			writer.Write((byte)remaining);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -172,12 +172,12 @@ namespace CodeTrack.Common.Communication
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static int Get7BitEncodedByteLength(this int value)
 		{
-			uint num = (uint)value;
+			uint remaining = (uint)value;
 			var length = 0;
-			while (num >= 128u)
+			while (remaining >= 128u)
 			{
 				length++;
-				num >>= 7;
+				remaining >>= 7;
 			}
 			length++;
 			return length;
@@ -186,47 +186,44 @@ namespace CodeTrack.Common.Communication
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static long Read7BitEncodedInt64(this BinaryReader reader)
 		{
-			long num = 0L;
-			int num2 = 0;
+			long value = 0L;
+			int shift = 0;
 			byte b;
 			do
 			{
-				if (num2 == 63)
+				if (shift == 63)
 				{
 					throw new FormatException("Format_Bad7BitInt64");
 				}
 				b = reader.ReadByte();
-				num |= (long)(b & 127) << num2;
-				num2 += 7;
+				value |= (long)(b & 127) << shift;
+				shift += 7;
 			}
 			while ((b & 128) != 0);
-			return num;
+			return value;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static void Write7BitEncodedInt64(this BinaryWriter writer, long value)
 		{
-			uint num;
-			ulong num2 = (ulong)value;
-			while (num2 >= 128uL)
+			ulong remaining = (ulong)value;
+			while (remaining >= 128uL)
 			{
-				num = (uint)((uint)num2 | 128u);
-				writer.Write((byte)num);
-				num2 >>= 7;
+				writer.Write((byte)(remaining | 128u));
+				remaining >>= 7;
 			}
-			num = (uint)num2;
-			writer.Write((byte)num);
+			writer.Write((byte)remaining);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static int Get7BitEncodedByteLength(this long value)
 		{
-			ulong num = (ulong)value;
+			ulong remaining = (ulong)value;
 			var length = 0;
-			while (num >= 128uL)
+			while (remaining >= 128uL)
 			{
 				length++;
-				num >>= 7;
+				remaining >>= 7;
 			}
 			length++;
 			return length;
@@ -237,64 +234,64 @@ namespace CodeTrack.Common.Communication
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static unsafe int Read7BitEncodedInt32(ref byte* ptr)
 		{
-			int num = 0;
-			int num2 = 0;
+			int value = 0;
+			int shift = 0;
 			byte b;
 			do
 			{
-				if (num2 == 35)
+				if (shift == 35)
 				{
 					throw new FormatException("Format_Bad7BitInt32");
 				}
 				b = *ptr;
 				ptr++;
-				num |= (int)(b & 127) << num2;
-				num2 += 7;
+				value |= (int)(b & 127) << shift;
+				shift += 7;
 			}
 			while ((b & 128) != 0);
-			return num;
+			return value;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static unsafe long Read7BitEncodedInt64(ref byte* ptr)
 		{
-			long num = 0L;
-			int num2 = 0;
+			long value = 0L;
+			int shift = 0;
 			byte b;
 			do
 			{
-				if (num2 == 63)
+				if (shift == 63)
 				{
 					throw new FormatException("Format_Bad7BitInt64");
 				}
 				b = *ptr;
 				ptr++;
-				num |= (long)(b & 127) << num2;
-				num2 += 7;
+				value |= (long)(b & 127) << shift;
+				shift += 7;
 			}
 			while ((b & 128) != 0);
-			return num;
+			return value;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static unsafe int Read7BitEncodedInt32Reversed(ref byte* ptr)
 		{
-			int num = 0;
-			int num2 = 0;
+			int value = 0;
+			int shift = 0;
 			byte b;
 			do
 			{
-				if (num2 == 35)
+				if (shift == 35)
 				{
 					throw new FormatException("Format_Bad7BitInt32");
 				}
 				b = *ptr;
 				ptr--;
-				num |= (int)(b & 127) << num2;
-				num2 += 7;
+				value |= (int)(b & 127) << shift;
+				shift += 7;
 			}
 			while ((b & 128) != 0);
-			return num;
+			return value;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -311,22 +308,22 @@ namespace CodeTrack.Common.Communication
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static unsafe int Read7BitEncodedInt32(byte* ptr)
 		{
-			int num = 0;
-			int num2 = 0;
+			int value = 0;
+			int shift = 0;
 			byte b;
 			do
 			{
-				if (num2 == 35)
+				if (shift == 35)
 				{
 					throw new FormatException("Format_Bad7BitInt32");
 				}
 				b = *ptr;
 				ptr++;
-				num |= (int)(b & 127) << num2;
-				num2 += 7;
+				value |= (int)(b & 127) << shift;
+				shift += 7;
 			}
 			while ((b & 128) != 0);
-			return num;
+			return value;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -343,31 +340,28 @@ namespace CodeTrack.Common.Communication
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static unsafe void Write7BitEncodedInt32(ref byte* ptr, int value)
 		{
-			uint num;
-			for (num = (uint)value; num >= 128u; num >>= 7)
+			uint remaining;
+			for (remaining = (uint)value; remaining >= 128u; remaining >>= 7)
 			{
-				*ptr = (byte)(num | 128u);
+				*ptr = (byte)(remaining | 128u);
 				ptr++;
 			}
-			*ptr = (byte)num;
+			*ptr = (byte)remaining;
 			ptr++;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static unsafe void Write7BitEncodedInt64(ref byte* ptr, long value)
 		{
-			uint num;
-			ulong num2 = (ulong)value;
-			while (num2 >= 128uL)
+			ulong remaining = (ulong)value;
+			while (remaining >= 128uL)
 			{
-				num = (uint)((uint)num2 | 128u);
-				*ptr = (byte)num;
+				*ptr = (byte)(remaining | 128u);
 				ptr++;
-				num2 >>= 7;
+				remaining >>= 7;
 
 			}
-			num = (uint)num2;
-			*ptr = (byte)num;
+			*ptr = (byte)remaining;
 			ptr++;
 		}
 

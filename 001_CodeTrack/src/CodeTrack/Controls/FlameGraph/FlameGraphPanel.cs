@@ -183,21 +183,17 @@ namespace CodeTrack.Controls.FlameGraph
 
         public object GetItemUnderPos(Point pos, double margin = 4d)
         {
-            double num = VerticalOffset / RowHeight;
-            double num2 = (VerticalOffset + ViewportHeight) / RowHeight;
-            double num3 = (pos.Y + VerticalOffset) / RowHeight;
-            double num4 = (pos.X + HorizontalOffset) * ZoomFactor;
+            double row = (pos.Y + VerticalOffset) / RowHeight;
             long leftTicks = LeftTicks;
-            double num5 = 1.0 / ZoomFactor;
-            double num6 = pos.X / num5 + (double)leftTicks;
-            double num7 = 1.5 / num5;
+            double pixelsPerTick = 1.0 / ZoomFactor;
+            double posTicks = pos.X / pixelsPerTick + (double)leftTicks;
+            double toleranceTicks = 1.5 / pixelsPerTick;
             if (BottomUp)
             {
-                double num8 = Math.Max(0.0, (double)ViewportHeight - (double)(_MaxRow + 1) * RowHeight);
-                double num9 = num8 / RowHeight;
-                num3 = (double)(_MaxRow + 1) - (num3 - num9);
+                double emptyHeight = Math.Max(0.0, (double)ViewportHeight - (double)(_MaxRow + 1) * RowHeight);
+                double emptyRows = emptyHeight / RowHeight;
+                row = (double)(_MaxRow + 1) - (row - emptyRows);
             }
-            int num10 = (int)num3;
             Dictionary<int, int> dictionary = new Dictionary<int, int>();
             for (int i = 0; i <= _MaxRow; i++)
             {
@@ -205,44 +201,44 @@ namespace CodeTrack.Controls.FlameGraph
             }
             Func<object, double> valueFunc = ValueFunction;
             object result = null;
-            if (num3 < 0.0)
+            if (row < 0.0)
             {
-                num3 = 0.0;
+                row = 0.0;
             }
-            if (num3 > (double)_MaxRow)
+            if (row > (double)_MaxRow)
             {
-                num3 = _MaxRow;
+                row = _MaxRow;
             }
-            if (_RowHeads == null || (int)num3 >= _RowHeads.Count)
+            if (_RowHeads == null || (int)row >= _RowHeads.Count)
             {
                 return null;
             }
-            SamplingTreeItem samplingTreeItem = _RowHeads[(int)num3];
-            SamplingTreeItem samplingTreeItem2 = null;
+            SamplingTreeItem samplingTreeItem = _RowHeads[(int)row];
+            SamplingTreeItem previousItem = null;
             for (; samplingTreeItem != null; samplingTreeItem = samplingTreeItem.RightNeighbour)
             {
-                if (num6 >= samplingTreeItem.FlameX && num6 <= samplingTreeItem.FlameX + valueFunc(samplingTreeItem))
+                if (posTicks >= samplingTreeItem.FlameX && posTicks <= samplingTreeItem.FlameX + valueFunc(samplingTreeItem))
                 {
                     result = samplingTreeItem;
                     break;
                 }
-                if (samplingTreeItem.FlameX > num6)
+                if (samplingTreeItem.FlameX > posTicks)
                 {
-                    double num11 = Math.Abs(samplingTreeItem.FlameX - num6);
-                    if (samplingTreeItem2 != null)
+                    double distanceToItem = Math.Abs(samplingTreeItem.FlameX - posTicks);
+                    if (previousItem != null)
                     {
-                        double num12 = Math.Abs(num6 - (samplingTreeItem2.FlameX + valueFunc(samplingTreeItem2)));
-                        if (num12 < num11)
+                        double distanceToPrevious = Math.Abs(posTicks - (previousItem.FlameX + valueFunc(previousItem)));
+                        if (distanceToPrevious < distanceToItem)
                         {
-                            if (!(num12 <= num7))
+                            if (!(distanceToPrevious <= toleranceTicks))
                             {
                                 break;
                             }
-                            result = samplingTreeItem2;
+                            result = previousItem;
                         }
                         else
                         {
-                            if (!(num11 <= num7))
+                            if (!(distanceToItem <= toleranceTicks))
                             {
                                 break;
                             }
@@ -251,7 +247,7 @@ namespace CodeTrack.Controls.FlameGraph
                     }
                     else
                     {
-                        if (!(num11 <= num7))
+                        if (!(distanceToItem <= toleranceTicks))
                         {
                             break;
                         }
@@ -259,7 +255,7 @@ namespace CodeTrack.Controls.FlameGraph
                     }
                     break;
                 }
-                samplingTreeItem2 = samplingTreeItem;
+                previousItem = samplingTreeItem;
             }
             return result;
         }
@@ -602,8 +598,8 @@ namespace CodeTrack.Controls.FlameGraph
                 }
                 Point position = e.GetPosition(this);
                 long leftTicks = LeftTicks;
-                double num = 1.0 / ZoomFactor;
-                _CurrentPos = position.X / num + (double)leftTicks;
+                double pixelsPerTick = 1.0 / ZoomFactor;
+                _CurrentPos = position.X / pixelsPerTick + (double)leftTicks;
                 if (!IsMouseCaptured)
                 {
                     return;
@@ -629,13 +625,13 @@ namespace CodeTrack.Controls.FlameGraph
             {
                 if (e.WidthChanged && Items != null && Items.OfType<object>().Any())
                 {
-                    double num = ZoomFactor;
-                    double num2 = _TotalItemWidth / num;
-                    if (ViewportWidth > num2)
+                    double zoomFactor = ZoomFactor;
+                    double totalWidth = _TotalItemWidth / zoomFactor;
+                    if (ViewportWidth > totalWidth)
                     {
-                        num = _TotalItemWidth / ViewportWidth;
+                        zoomFactor = _TotalItemWidth / ViewportWidth;
                     }
-                    ZoomFactor = num;
+                    ZoomFactor = zoomFactor;
                     Render();
                 }
             }
@@ -687,54 +683,54 @@ namespace CodeTrack.Controls.FlameGraph
             dc.DrawRectangle(Brushes.White, null, new Rect(0.0, 0.0, ViewportWidth, ViewportHeight));
             try
             {
-                double num = 0.5 * ZoomFactor;
+                double halfPixelTicks = 0.5 * ZoomFactor;
                 double margin = 30.0 * ZoomFactor;
                 long leftTicks = LeftTicks;
                 long rightTicks = RightTicks;
-                double num2 = VerticalOffset / RowHeight;
-                double num3 = (VerticalOffset + ViewportHeight) / RowHeight;
-                double num4 = num2;
-                double num5 = num3;
+                double topRow = VerticalOffset / RowHeight;
+                double bottomRow = (VerticalOffset + ViewportHeight) / RowHeight;
+                double firstRow = topRow;
+                double lastRow = bottomRow;
                 if (BottomUp)
                 {
-                    num4 = Math.Max(0.0, (double)(_MaxRow + 1) - num3);
-                    num5 = Math.Max(0.0, (double)(_MaxRow + 1) - num2);
+                    firstRow = Math.Max(0.0, (double)(_MaxRow + 1) - bottomRow);
+                    lastRow = Math.Max(0.0, (double)(_MaxRow + 1) - topRow);
                 }
-                double num6 = 1.0 / ZoomFactor;
+                double pixelsPerTick = 1.0 / ZoomFactor;
                 double borderThickness = 1.5;
                 Pen pen = new Pen(Brushes.Gray, borderThickness);
-                Pen pen2 = new Pen(Brushes.Black, 0.0);
+                Pen zebraPen = new Pen(Brushes.Black, 0.0);
                 pen.DashStyle = DashStyles.Dot;
                 pen = (pen.GetAsFrozen() as Pen);
                 Func<object, double> valueFunc = ValueFunction;
                 Func<object, string> titleFunc = TitleFunction;
                 var items = Items.Cast<SamplingTreeItem>().ToArray();
-                double num7 = 0.0;
+                double rootLeft = 0.0;
                 for (int k = 0; k < items.Length; k++)
                 {
                     Brush brush = (k % 2 == 0) ? _ZebraBrush1 : _ZebraBrush2;
-                    double num10 = valueFunc(items[k]);
-                    Rect rect = new Rect((num7 - (double)leftTicks) * num6, 0.0, num10 * num6, ViewportHeight);
-                    num7 += num10;
-                    dc.DrawRectangle(brush, pen2, rect);
+                    double rootWidth = valueFunc(items[k]);
+                    Rect rect = new Rect((rootLeft - (double)leftTicks) * pixelsPerTick, 0.0, rootWidth * pixelsPerTick, ViewportHeight);
+                    rootLeft += rootWidth;
+                    dc.DrawRectangle(brush, zebraPen, rect);
                     if (k <= items.Length - 1)
                     {
                         dc.DrawLine(pen, new Point(rect.X - borderThickness / 2.0, 0.0), new Point(rect.X - borderThickness / 2.0, ViewportHeight));
                     }
                 }
-                for (int l = (int)num4; (double)l < num5; l++)
+                for (int l = (int)firstRow; (double)l < lastRow; l++)
                 {
                     XBounds left = new XBounds(-1, 0.0, 0.0, null);
                     for (SamplingTreeItem samplingTreeItem = _RowHeads[l]; samplingTreeItem != null; samplingTreeItem = samplingTreeItem.RightNeighbour)
                     {
-                        double num13 = valueFunc(samplingTreeItem);
-                        if (!(num13 < 0.0))
+                        double width = valueFunc(samplingTreeItem);
+                        if (!(width < 0.0))
                         {
-                            int num14 = l;
+                            int row = l;
                             double b = 0.0;
                             if (BottomUp)
                             {
-                                num14 = _MaxRow - num14;
+                                row = _MaxRow - row;
                                 b = Math.Max(0.0, (double)ViewportHeight - (double)(_MaxRow + 1) * RowHeight);
                             }
                             double flameX = (left.Row == l) ? left.Right : left.Left;
@@ -743,24 +739,24 @@ namespace CodeTrack.Controls.FlameGraph
                                 flameX = samplingTreeItem.Parent.FlameX;
                             }
                             samplingTreeItem.FlameX = flameX;
-                            bool num15 = left.Row == l && num13 < num;
-                            bool flag = false;
-                            if (num15)
+                            bool narrowBesideLeft = left.Row == l && width < halfPixelTicks;
+                            bool hidden = false;
+                            if (narrowBesideLeft)
                             {
-                                flag = (flameX - left.Right < num);
+                                hidden = (flameX - left.Right < halfPixelTicks);
                             }
-                            if (!flag && flameX <= (double)rightTicks && flameX + num13 >= (double)leftTicks)
+                            if (!hidden && flameX <= (double)rightTicks && flameX + width >= (double)leftTicks)
                             {
-                                double num16 = num13 * num6;
+                                double widthPixels = width * pixelsPerTick;
                                 double height = RowHeight;
-                                double x = (flameX - (double)leftTicks) * num6;
-                                double y = ((double)num14 - num2) * RowHeight + b;
-                                Rect rectangle = new Rect(x, y, num16, height);
+                                double x = (flameX - (double)leftTicks) * pixelsPerTick;
+                                double y = ((double)row - topRow) * RowHeight + b;
+                                Rect rectangle = new Rect(x, y, widthPixels, height);
                                 double colorMultiplier = _ColorFunc((object)samplingTreeItem);
-                                Brush brush2 = new SolidColorBrush(colorMultiplier == 0.0 ? Colors.White : _FlameColors.GetRelativeColor(colorMultiplier)).GetAsFrozen() as Brush;
-                                DrawItem(rectangle, titleFunc(samplingTreeItem), dc, brush2, _BorderPen);
+                                Brush itemBrush = new SolidColorBrush(colorMultiplier == 0.0 ? Colors.White : _FlameColors.GetRelativeColor(colorMultiplier)).GetAsFrozen() as Brush;
+                                DrawItem(rectangle, titleFunc(samplingTreeItem), dc, itemBrush, _BorderPen);
                             }
-                            left = new XBounds(l, flameX, flameX + num13, samplingTreeItem);
+                            left = new XBounds(l, flameX, flameX + width, samplingTreeItem);
                         }
                     }
                 }
@@ -784,9 +780,9 @@ namespace CodeTrack.Controls.FlameGraph
             double height = rectangle.Height;
             Rect rect = new Rect(x, y, width, height);
             drawingContext.DrawRectangle(brush, pen, rect);
-            double num = Math.Max(0.0, rect.X);
-            double val = Math.Min(rect.Right - num, ViewportWidth);
-            if (!(val > 30.0))
+            double visibleLeft = Math.Max(0.0, rect.X);
+            double visibleWidth = Math.Min(rect.Right - visibleLeft, ViewportWidth);
+            if (!(visibleWidth > 30.0))
             {
                 return;
             }
@@ -797,11 +793,11 @@ namespace CodeTrack.Controls.FlameGraph
             };
             formattedText.SetMaxTextWidths(new double[1]
             {
-                val - 6.0
+                visibleWidth - 6.0
             });
             if (!(formattedText.Width > rect.Width - 6.0) && !(formattedText.Height > rect.Height))
             {
-                drawingContext.DrawText(formattedText, new Point(num + 3.0, rect.Y + (rect.Height - (double)formattedText.Height) / 2.0));
+                drawingContext.DrawText(formattedText, new Point(visibleLeft + 3.0, rect.Y + (rect.Height - (double)formattedText.Height) / 2.0));
             }
         }
 
@@ -883,8 +879,7 @@ namespace CodeTrack.Controls.FlameGraph
         public void SetHorizontalOffset(double offset)
         {
             UpdateScrollInfo(RenderSize);
-            double num = CalculateHorizontalOffset(offset);
-            HorizontalOffset = num;
+            HorizontalOffset = CalculateHorizontalOffset(offset);
             if (ScrollOwner != null)
             {
                 ScrollOwner.InvalidateMeasure();
@@ -896,8 +891,7 @@ namespace CodeTrack.Controls.FlameGraph
         public void SetVerticalOffset(double offset)
         {
             UpdateScrollInfo(RenderSize);
-            double num = CalculateVerticalOffset(offset);
-            VerticalOffset = num;
+            VerticalOffset = CalculateVerticalOffset(offset);
             if (ScrollOwner != null)
             {
                 ScrollOwner.InvalidateMeasure();
@@ -1103,23 +1097,23 @@ namespace CodeTrack.Controls.FlameGraph
 
         public void ZoomOut(double factor, Point currentPos)
         {
-            double num = ZoomFactor * factor;
-            double num2 = _TotalItemWidth / num;
-            if (ViewportWidth > num2)
+            double zoomFactor = ZoomFactor * factor;
+            double totalWidth = _TotalItemWidth / zoomFactor;
+            if (ViewportWidth > totalWidth)
             {
-                num = _TotalItemWidth / ViewportWidth;
+                zoomFactor = _TotalItemWidth / ViewportWidth;
             }
-            ZoomFactor = num;
+            ZoomFactor = zoomFactor;
             double offset = (_CurrentPos - currentPos.X * ZoomFactor) / ZoomFactor;
             SetHorizontalOffset(offset);
         }
 
         public void ZoomIn(double factor, Point currentPos)
         {
-            double num = ZoomFactor / factor;
-            if (num > _LowLimitTicksPerPixel)
+            double zoomFactor = ZoomFactor / factor;
+            if (zoomFactor > _LowLimitTicksPerPixel)
             {
-                ZoomFactor = num;
+                ZoomFactor = zoomFactor;
                 double offset = _CurrentPos / ZoomFactor - currentPos.X;
                 SetHorizontalOffset(offset);
             }
@@ -1139,33 +1133,31 @@ namespace CodeTrack.Controls.FlameGraph
                 }
                 else
                 {
-                    bool flag = false;
-                    bool flag2 = false;
-                    double num = CalculateHorizontalExtent();
-                    if (num != ExtentWidth)
+                    bool viewportChanged = false;
+                    bool extentChanged = false;
+                    double extentWidth = CalculateHorizontalExtent();
+                    if (extentWidth != ExtentWidth)
                     {
-                        ExtentWidth = num;
-                        flag2 = true;
+                        ExtentWidth = extentWidth;
+                        extentChanged = true;
                     }
-                    double num2 = CalculateVerticalExtent();
-                    if (num2 != ExtentHeight)
+                    double extentHeight = CalculateVerticalExtent();
+                    if (extentHeight != ExtentHeight)
                     {
-                        ExtentHeight = num2;
-                        flag2 = true;
+                        ExtentHeight = extentHeight;
+                        extentChanged = true;
                     }
-                    double num3 = availableSize.Width - ViewportWidth;
                     if (availableSize.Width != ViewportWidth)
                     {
                         ViewportWidth = availableSize.Width;
-                        flag = true;
+                        viewportChanged = true;
                     }
-                    double num4 = availableSize.Height - ViewportHeight;
                     if (availableSize.Height != ViewportHeight)
                     {
                         ViewportHeight = availableSize.Height;
-                        flag = true;
+                        viewportChanged = true;
                     }
-                    if ((flag2 | flag) && ScrollOwner != null)
+                    if ((extentChanged | viewportChanged) && ScrollOwner != null)
                     {
                         HorizontalOffset = CalculateHorizontalOffset(HorizontalOffset);
                         VerticalOffset = CalculateVerticalOffset(VerticalOffset);

@@ -46,6 +46,24 @@ namespace CodeTrack.Tests
         }
 
         [Fact]
+        public void AnOutParameterReadsBackAsOutAndByRef()
+        {
+            // as the PreProcessor writes a method's out parameter, read whole and as its methods' Parameters read it
+            var buffer = Serialize(new processedData.ParameterInfoWrite { Position = 1, ElementType = processedData.CorElementType.ELEMENT_TYPE_I4, IsOut = true, IsByRef = true, Name = "done" });
+            var full = new processedData.ParameterInfo();
+            var fields = new processedData.ParameterInfo();
+            fixed (byte* ptr = buffer)
+            {
+                full.InitFull(ptr);
+                var past = ptr + 1;
+                CodeTrack.Common.Communication.Helpers.Read7BitEncodedInt32(ref past);
+                fields.Init(past);
+            }
+            foreach (var read in new[] { full, fields })
+                Assert.Equal(new object[] { true, true, 0, "done" }, new object[] { read.IsOut, read.IsByRef, read.ArrayRank, read.Name });
+        }
+
+        [Fact]
         public void ArrayFieldRoundTrips()
         {
             var write = new rawdata.StackSampleWrite { Timestamp = 12.5, Threadcycles = 99, Chronoweight = 0.25 };

@@ -142,7 +142,7 @@ namespace processedData
                 ptr += 4;
 
                 if ((_OptionalFlags & 0x2) == 2)
-                    *(ptr++) = *(bPtr++);
+                    *ptr = *(bPtr++);
                 ptr += 1;
 
                 if ((_OptionalFlags & 0x4) == 4)
@@ -183,7 +183,7 @@ namespace processedData
                 ptr += 4;
 
                 if ((_OptionalFlags & 0x2) == 2)
-                    *(ptr++) = *(bPtr++);
+                    *ptr = *(bPtr++);
                 ptr += 1;
 
                 if ((_OptionalFlags & 0x4) == 4)

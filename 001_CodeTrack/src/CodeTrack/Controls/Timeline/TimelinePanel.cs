@@ -1689,7 +1689,7 @@ namespace CodeTrack.Controls.Timeline
                     newItem = this.Store.Calls.Where((call2) =>
                     {
                         //asume that if lane is equal, this means that this item is parent/child at same level (no visual parent/child)
-                        return ((call2 >= currentItem))
+                        return ((Store.GetCall(call2).Lane == Store.GetCall(currentItem).Lane))
                             && call2 < currentItem;//aslong as its 1+pix earlier, we have no problem getting selected
                     }).OrderBy((call2) =>
                     {
@@ -1700,7 +1700,7 @@ namespace CodeTrack.Controls.Timeline
                     newItem = this.Store.Calls.Where((call2) =>
                     {
                         //asume that if lane is equal, this means that this item is parent/child at same level (no visual parent/child)
-                        return ((call2 <= currentItem))
+                        return ((Store.GetCall(call2).Lane == Store.GetCall(currentItem).Lane))
                         && call2 > currentItem;
                     }).OrderBy((call) =>
                     {
@@ -1712,21 +1712,19 @@ namespace CodeTrack.Controls.Timeline
                     newItem = this.Store.Calls.Where((call2) =>
                     {
                         //asume that if lane is equal, this means that this item is parent/child at same level (no visual parent/child)
-                        return ((call2 <= currentItem))
-                            && call2 > currentItem//aslong as its 1+pix
+                        return call2 < currentItem//aslong as its 1+pix
                             && CallExtensions.Contains(call2, currentItem); //make sure that the ticks are in this item
                     }).OrderBy((call) =>
                     {
                         return Store.GetCall(call).Lane;//this will group by lane.
-                    }).FirstOrDefault();
+                    }).LastOrDefault();
                     break;
                 case Key.Down:
                     newItem = this.Store.Calls.Where((call2) =>
                     {
                         //asume that if lane is equal, this means that this item is parent/child at same level (no visual parent/child)
-                        return ((call2 <= currentItem))
-                        && call2 > currentItem//aslong as its 1+pix earlier, we have no problem getting selected
-                        && CallExtensions.Contains(call2, currentItem)
+                        return call2 > currentItem//aslong as its 1+pix earlier, we have no problem getting selected
+                        && CallExtensions.Contains(currentItem, call2)
                         && Store.GetCall(call2).Lane > Store.GetCall(currentItem).Lane;
                     }).OrderBy((call) =>
                     {

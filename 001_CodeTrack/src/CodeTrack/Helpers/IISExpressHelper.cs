@@ -230,7 +230,7 @@ namespace CodeTrack.Helpers
                                     }
                                     catch (Exception)
                                     {
-                                        throw;
+                                        //no dll
                                     }
                                 if (lstFiles.Distinct().Count() == 1)
                                     webSite.EntryAssembly = lstFiles.First();

@@ -400,6 +400,7 @@ namespace CodeTrack.Domain
                 ((ICommunicationObject)proxy).Close();
                 if (remoteProcess != null)
                     remoteProcess.Kill();
+                Info.Status = string.Empty;
             }
             catch (Exception ex)
             {
@@ -408,7 +409,6 @@ namespace CodeTrack.Domain
             finally
             {
                 Info.Progress = 0;
-                Info.Status = string.Empty;
             }
         }
 

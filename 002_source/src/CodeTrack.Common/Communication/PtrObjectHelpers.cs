@@ -14,7 +14,7 @@ namespace CodeTrack.Common.Communication
             if (includingPrefix)
             {
                 pos++;
-                if (o.HasVariableFields)
+                if (o.HasVariableFields || o.HasOptionalFields)
                     Helpers.Read7BitEncodedInt32(ref pos);
             }
             o.Init(pos);

@@ -38,8 +38,15 @@ namespace CodeTrack.Engine
         {
             _BlockSize = Math.Max(64 * 1024, settings.Length + BlockHeaderSize);
             _BlockCount = 2 + FeedbackBlocks;
-            var security = new MemoryMappedFileSecurity();
-            security.AddAccessRule(new AccessRule<MemoryMappedFileRights>(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MemoryMappedFileRights.ReadWrite, AccessControlType.Allow));
+            // a local session keeps its user's default access; a global one is open to the elevated engine's administrators
+            // and to the services and IIS workers it profiles, whatever their account
+            MemoryMappedFileSecurity security = null;
+            if (name.StartsWith(@"Global\"))
+            {
+                security = new MemoryMappedFileSecurity();
+                foreach (var sid in new[] { WellKnownSidType.BuiltinAdministratorsSid, WellKnownSidType.LocalSystemSid, WellKnownSidType.ServiceSid })
+                    security.AddAccessRule(new AccessRule<MemoryMappedFileRights>(new SecurityIdentifier(sid, null), MemoryMappedFileRights.ReadWrite, AccessControlType.Allow));
+            }
             _File = MemoryMappedFile.CreateNew(name, HeaderSize + (long)_BlockSize * _BlockCount, MemoryMappedFileAccess.ReadWrite, MemoryMappedFileOptions.None, security, System.IO.HandleInheritability.None);
             _View = _File.CreateViewAccessor();
             _View.Write(0, _BlockSize);

@@ -51,13 +51,11 @@ namespace CodeTrack.Tests
             // as the PreProcessor writes a method's out parameter, read whole and as its methods' Parameters read it
             var buffer = Serialize(new processedData.ParameterInfoWrite { Position = 1, ElementType = processedData.CorElementType.ELEMENT_TYPE_I4, IsOut = true, IsByRef = true, Name = "done" });
             var full = new processedData.ParameterInfo();
-            var fields = new processedData.ParameterInfo();
+            processedData.ParameterInfo fields;
             fixed (byte* ptr = buffer)
             {
                 full.InitFull(ptr);
-                var past = ptr + 1;
-                CodeTrack.Common.Communication.Helpers.Read7BitEncodedInt32(ref past);
-                fields.Init(past);
+                fields = ((long)ptr).Read<processedData.ParameterInfo>();
             }
             foreach (var read in new[] { full, fields })
                 Assert.Equal(new object[] { true, true, 0, "done" }, new object[] { read.IsOut, read.IsByRef, read.ArrayRank, read.Name });
